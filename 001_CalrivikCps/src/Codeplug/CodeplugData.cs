@@ -155,7 +155,7 @@ public sealed class CodeplugData
             Name = Text.Read(raw[..0x10]),
             RxFreq = Bcd.ToInt(BinaryPrimitives.ReadUInt32LittleEndian(raw[0x10..])),
             TxFreq = Bcd.ToInt(BinaryPrimitives.ReadUInt32LittleEndian(raw[0x14..])),
-            Mode = raw[0x18] == 0 ? ChannelMode.Fm : ChannelMode.Digital,
+            Mode = raw[0x18] == 0 ? ChannelMode.Fm : ChannelMode.Dmr,
             Power = raw[0x19],
             TotSeconds15 = raw[0x1B],
             RxTone = Tone.FromCodeplug(BinaryPrimitives.ReadUInt16LittleEndian(raw[0x20..])),
@@ -403,7 +403,7 @@ public sealed class CodeplugData
                 Index = i + 1,
                 Name = Text.Read(raw[..0x10]),
                 Number = Bcd.ToInt(BinaryPrimitives.ReadUInt32BigEndian(raw[0x10..])),
-                Type = (CallType)Math.Min(raw[0x14], 2),
+                Type = (CallType)Math.Min(raw[0x14], (byte)2),
                 TimeslotOverride = (byte)((flag & 0x01) != 0 ? 0 : ((flag & 0x02) >> 1) + 1),
                 Raw = raw.ToArray(),
             });

@@ -25,7 +25,7 @@ public static class SettingsCatalog
     /// never be found. Entries are grouped here only by comment; the Group field is what places
     /// them.
     /// </summary>
-    public static readonly SettingInfo[] All = new[]
+    public static readonly SettingInfo[] All = new SettingInfo[]
     {
         // Приём и передача
         new(1, Radio, "Двойной приём", SettingKind.Toggle, Hint: "Слушать оба канала, A и B, по очереди"),
