@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
@@ -340,6 +341,46 @@ public partial class FirmwarePage : UserControl, IPage
         window.Status("Волна записана в DM-32");
         Message.Show(window, "Готово", "Рация перезапустится с Волной сама. Если экран остался тёмным, выключите и включите её ручкой.",
             MessageKind.Info);
+    }
+
+    /// <summary>
+    /// Шаги перед прошивкой из загрузчика: драйвер WinUSB, если рация в загрузчике без него, и сама
+    /// рация на USB. False, если прошивать нельзя: что делать, пользователю уже сказано.
+    /// </summary>
+    private async Task<bool> ReachBootloader()
+    {
+        DfuOpenProblem? problem = await Task.Run(OpenProblem);
+        // Без WinUSB загрузчик либо виден с чужим драйвером, либо не виден вовсе, хотя Windows его уже встречала.
+        if (problem is DfuOpenProblem.WrongDriver || (problem is DfuOpenProblem.NotFound && DfuDriver.BootloaderSeen()))
+        {
+            if (!Message.Ask(window, "Поставить драйвер загрузчика?",
+                    "Если рация в режиме прошивки подключена, а программа её не видит, ей нужен драйвер WinUSB. "
+                    + "Программа поставит его сама, Windows спросит разрешение администратора.", "Поставить"))
+                return false;
+            bool installed = false;
+            if (!await window.Busy("Установка драйвера", async _ =>
+                    installed = await Task.Run(() => DfuDriver.Install(!Environment.IsPrivilegedProcess))))
+                return false;
+            if (!installed)
+            {
+                Message.Show(window, "Драйвер не поставлен",
+                    "Windows не дала поставить драйвер, или это отменили. Попробуйте ещё раз и разрешите изменения в окне Windows.",
+                    MessageKind.Warning);
+                return false;
+            }
+            // После установки рация появляется на USB не сразу.
+            for (int attempt = 0; attempt < 10 && (problem = await Task.Run(OpenProblem)) is not null; attempt++)
+                await Task.Delay(1000);
+        }
+        // Рации всё нет: ещё одна попытка под Busy объяснит причину.
+        return problem is null
+            || await window.Busy("Поиск рации в загрузчике", _ => Task.Run(() => LibUsbControl.Open().Dispose()));
+    }
+
+    private static DfuOpenProblem? OpenProblem()
+    {
+        try { LibUsbControl.Open().Dispose(); return null; }
+        catch (DfuOpenException error) { return error.Problem; }
     }
 
     private async void OnDfu(object sender, RoutedEventArgs e)
