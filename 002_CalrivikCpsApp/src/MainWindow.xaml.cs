@@ -503,7 +503,7 @@ public partial class MainWindow : Window
             });
             ShowRadio(info);
             Session.Current.Load(image, "рация", radioSettings);
-            var data = Session.Current.Codeplug;
+            var data = Session.Current.Codeplug!;
             if (data.WasErased)
                 Status("В рации пока нет кодплана: задайте позывной и DMR ID, добавьте каналы и запишите");
             else

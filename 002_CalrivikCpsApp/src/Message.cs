@@ -12,7 +12,7 @@ public static class Message
 {
     // Nothing to answer: a single button.
     public static void Show(Window? owner, string title, string text, MessageKind kind = MessageKind.Info)
-        => Run(owner, title, text, kind, "Понятно");
+        => Run(owner, title, text, kind, "Понятно", null);
 
     // No, the form closing or the Escape key all cancel.
     public static bool Ask(Window? owner, string title, string text, string yes, string no = "Отмена")
@@ -20,7 +20,7 @@ public static class Message
 
     // With a list to scan before agreeing.
     public static bool Ask(Window? owner, string title, string text, string yes, string no,
-        string listTitle, string list)
+        string? listTitle, string? list)
         => Run(owner, title, text, MessageKind.Question, yes, no, listTitle, list);
 
     /// <summary>

@@ -329,7 +329,7 @@ public sealed class ContactRow : Row
         get => Model.Type switch
         {
             CallType.Private    => "Абонент",
-            CallType.AllCall    => "Все",
+            CallType.All        => "Все",
             _                   => "Группа",
         };
         set
@@ -339,7 +339,7 @@ public sealed class ContactRow : Row
             Model.Type = value switch
             {
                 "Абонент" => CallType.Private,
-                "Все"     => CallType.AllCall,
+                "Все"     => CallType.All,
                 _         => CallType.Group,
             };
             Changed();

@@ -94,7 +94,7 @@ public sealed class Image
     /// Всё, что пользователь поменял по сравнению с тем, что прочиталось с рации, по 4-килобайтным
     /// секторам флешки: сектор отдаётся целиком, пускай даже с нетронутыми внутри байтами.
     /// </summary>
-    public IEnumerable<(uint physical, byte[] sector)> ChangedSectors()
+    public IEnumerable<(uint Address, byte[] Data)> ChangedSectors()
     {
         foreach (var r in All)
         {
