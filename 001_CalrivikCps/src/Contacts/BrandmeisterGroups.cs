@@ -75,7 +75,7 @@ public static class BrandmeisterGroups
         var n = (name ?? "").Trim();
         // Each prefix is tried once in this order, so "Russia / Russia - X" is stripped twice to
         // "X".
-        foreach (var prefix in new[] { "Russia / ", "Russia/", "Russia - " })
+        foreach (var prefix in new[] { "Russia /", "Russia/", "Russia -" })
         {
             if (n.StartsWith(prefix, System.StringComparison.OrdinalIgnoreCase))
             {
