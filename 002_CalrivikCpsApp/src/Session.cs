@@ -36,6 +36,7 @@ public sealed class Session
     public void Load(Image image, string source, List<RegistryEntry>? settings)
     {
         var codeplug = CodeplugData.Parse(image);
+        NetworkLogos.Attach(codeplug, image.GetArea(Image.LogoArea)!);
         Image = image;
         Codeplug = codeplug;
         Book = ContactBook.Parse(image.GetArea(Image.BookArea));
@@ -73,6 +74,10 @@ public sealed class Session
         try
         {
             cp.WriteTo(Image);
+            // After WriteTo, so that new networks have their slots.
+            if (NetworkLogos.Build(cp, Image.GetArea(Image.LogoArea) is not null,
+                    Radio?.Version is { } v && NetworkLogos.TakesLarge(v)) is { } logos)
+                Image.SetArea(Image.LogoArea, logos, false);
             if (BookEdited) Image.SetArea(Image.BookArea, ContactBook.Build(Book), false);
             if (KeysEdited) Keys.Write(Image);
         }

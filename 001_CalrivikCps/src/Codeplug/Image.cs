@@ -40,7 +40,7 @@ public sealed class Image
     /// null clears the area. fromRadio also keeps a copy as the baseline that ChangedSectors
     /// compares against.
     /// </summary>
-    public void SetArea(Area a, byte[] bytes, bool fromRadio)
+    public void SetArea(Area a, byte[]? bytes, bool fromRadio)
     {
         // ChangedSectors slices areas by SectorSize, so a partial tail sector cannot be allowed.
         if (bytes is not null && bytes.Length % Flash4K.SectorSize != 0)
