@@ -97,9 +97,9 @@ public static class ContactCsv
     /// <summary>
     /// Commas are quoted as well, because Split treats both ';' and ',' as separators.
     /// </summary>
-    private static string Quote(string s) => s.Contains(';') || s.Contains(',') || s.Contains('"') ? "\"" + s.Replace("\"", "\"\"") + "\"" : s;
+    internal static string Quote(string s) => s.Contains(';') || s.Contains(',') || s.Contains('"') ? "\"" + s.Replace("\"", "\"\"") + "\"" : s;
 
-    private static System.Collections.Generic.List<string> Split(string line)
+    internal static System.Collections.Generic.List<string> Split(string line)
     {
         var result = new System.Collections.Generic.List<string>();
         var field = new StringBuilder();
