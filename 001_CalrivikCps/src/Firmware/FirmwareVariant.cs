@@ -119,7 +119,7 @@ public static class FirmwareVariant
     /// Уровень сборки для сравнения: у своего ряда без метки — порог из
     /// таблицы, иначе номер версии как есть.
     /// </summary>
-    public static Version? Level(string version)
+    public static Version? Level(string? version)
     {
         if (FirmwareFeed.Number(version) is not { } number) return null;
         var variant = Of(version);
