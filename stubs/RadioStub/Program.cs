@@ -215,7 +215,7 @@ void Radio()
                 Put(UpdateAt + (int)W(0), d.AsSpan(4));
                 return Done();
             case 0x43: // the image is checked; the radio would now install it and restart
-                return Done(updateLength > 0 && Crc(Get(UpdateAt, updateLength)) == updateCrc);
+                return Done(updateLength > 0 && Calrivik.Cps.Firmware.Crc32.Compute(Get(UpdateAt, updateLength)) == updateCrc);
             case 0x50: // everything but the calibration
                 Erase(0, CalibrationAt);
                 Erase(CalibrationAt + Sector, Size - CalibrationAt - Sector);
@@ -228,15 +228,4 @@ void Radio()
                 return (1, []);
         }
     }
-}
-
-static uint Crc(ReadOnlySpan<byte> data)
-{
-    var crc = 0xFFFFFFFFu;
-    foreach (var b in data)
-    {
-        crc ^= b;
-        for (int k = 0; k < 8; k++) crc = (crc & 1) != 0 ? crc >> 1 ^ 0xEDB88320 : crc >> 1;
-    }
-    return ~crc;
 }
