@@ -15,7 +15,8 @@ public sealed class Session
     /// <summary>Новые данные на месте: страницы перестраиваются.</summary>
     public event Action? Loaded;
 
-    public Feed? Feed { get; set; }
+    /// <summary>Starts as the list saved by the last refresh, so the firmware page works offline.</summary>
+    public Feed? Feed { get; set; } = FirmwareFeed.Cached();
     public RadioInfo? Radio { get; set; }
     public bool HasData => Codeplug is not null;
     public CodeplugData? Codeplug { get; private set; }
@@ -74,9 +75,12 @@ public sealed class Session
         try
         {
             cp.WriteTo(Image);
-            // After WriteTo, so that new networks have their slots.
-            if (NetworkLogos.Build(cp, Image.GetArea(Image.LogoArea) is not null,
-                    Radio?.Version is { } v && NetworkLogos.TakesLarge(v)) is { } logos)
+            // After WriteTo, so that new networks have their slots. Without a radio version the
+            // format the area already holds is kept (header byte 4: 2 is large).
+            var area = Image.GetArea(Image.LogoArea);
+            var table = area is [(byte)'V', (byte)'L', (byte)'O', (byte)'G', ..];
+            if (NetworkLogos.Build(cp, table, Radio?.Version is { } v
+                    ? NetworkLogos.TakesLarge(v) : table && area![4] == 2) is { } logos)
                 Image.SetArea(Image.LogoArea, logos, false);
             if (BookEdited) Image.SetArea(Image.BookArea, ContactBook.Build(Book), false);
             if (KeysEdited) Keys.Write(Image);

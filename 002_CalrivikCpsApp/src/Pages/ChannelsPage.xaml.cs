@@ -39,6 +39,9 @@ public partial class ChannelsPage : UserControl, IPage
         ContactBox.ItemsSource = cp.ContactList.OrderBy(c => c.Index)
             .Select(c => new ContactChoice(c.Index, $"{c.Name} ({c.Number})"))
             .Prepend(new ContactChoice(0, "нет")).ToList();
+        TgListBox.ItemsSource = cp.TgListList.OrderBy(l => l.Index)
+            .Select(l => new ContactChoice(l.Index, l.Name))
+            .Prepend(new ContactChoice(0, "без списка")).ToList();
         PowerBox.ItemsSource = ChannelRow.PowerNames;
         ShowNetworks();
     }
@@ -106,12 +109,20 @@ public partial class ChannelsPage : UserControl, IPage
         var row = Grid.SelectedItem as ChannelRow;
         Side.DataContext = row;
         Side.IsEnabled = row is not null;
+        ShowMemberships(row);
+        Note();
+    }
+
+    private void ShowMemberships(ChannelRow? row)
+    {
         // The page is rebuilt later, not inside the tick, so the ticked box is not replaced under
         // the click.
         Memberships.ItemsSource = row is null || Session.Current.Codeplug is not { } cp ? null
             : cp.Networks.Select(n => new MembershipItem(n, row.Number, () => Dispatcher.BeginInvoke(() => ShowNetworks()))).ToList();
-        Note();
     }
+
+    // The binding has already set RxOnly when the box is clicked.
+    private void OnRxOnly(object sender, RoutedEventArgs e) => Note();
 
     /// <summary>Where the selected channel may transmit: the radio's factory range and the amateur bands.</summary>
     private void Note()
@@ -206,6 +217,8 @@ public partial class ChannelsPage : UserControl, IPage
         cp.Channels.Sort((a, b) => a.Number.CompareTo(b.Number));
         // The shown order does not change, only the numbers do.
         foreach (var row in rows) row.NumberChanged();
+        // The ticks hold the channel's number, which has just changed.
+        ShowMemberships(Grid.SelectedItem as ChannelRow);
         Pick();
         window.Status("Каналы перенумерованы по порядку сетей");
     }
