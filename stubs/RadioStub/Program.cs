@@ -3,10 +3,13 @@
 // названном в командной строке, так что следующий запуск видит записанное раньше. С --dm32 она
 // отвечает как последовательный загрузчик DM-32 (Dm32Loader) и пишет образ в тот же файл с нуля.
 using System.Buffers.Binary;
+using Calrivik.Cps.Firmware;
 
 const int Size = 16 << 20, Sector = 4096;
 // Where the stand-in keeps its own state in the flash: settings, calibration and a firmware update.
 const int SettingsAt = 0xEF0000, CalibrationAt = 0xEF1000, UpdateAt = 0x200000, UpdateMax = 0xF4000;
+// The installed firmware's version, in the calibration sector, which a wipe keeps; erased means 1.2.0.
+const int VersionAt = CalibrationAt + 0x100;
 
 var dm32 = args.Contains("--dm32");
 using var flash = new FileStream(args.First(a => a != "--dm32"), FileMode.OpenOrCreate,
@@ -38,6 +41,12 @@ void Out(params byte[] b) { output.Write(b); output.Flush(); }
 byte[] Get(int at, int n) { var b = new byte[n]; flash.Position = at; flash.ReadExactly(b); return b; }
 void Put(int at, ReadOnlySpan<byte> b) { flash.Position = at; flash.Write(b); flash.Flush(); }
 void Erase(int at, int n) => Put(at, Enumerable.Repeat((byte)0xFF, n).ToArray());
+// The version as the program reads it from an image; an image it does not take has none.
+static string? Installed(byte[] image)
+{
+    try { return FirmwareImage.FromBytes(image).Version; }
+    catch (InvalidDataException) { return null; }
+}
 static byte Sum(ReadOnlySpan<byte> b) { byte s = 0; foreach (var x in b) s += x; return s; }
 
 // «U» — отозваться, «E» — стереть под образ, «W» — блок в стёртое, «R» — конец; ответ ACK или NAK.
@@ -141,7 +150,9 @@ void Radio()
                 var info = new byte[8];
                 BinaryPrimitives.WriteUInt32LittleEndian(info, 1);
                 BinaryPrimitives.WriteUInt32LittleEndian(info.AsSpan(4), 0xEF4018); // 16 MiB flash
-                return (0, [.. info, .. "5a1c0de\0202601150930\01.2.0"u8]);
+                var version = Get(VersionAt, 32);
+                var end = version.AsSpan().IndexOfAny((byte)0, (byte)0xFF);
+                return (0, [.. info, .. "5a1c0de\0202601150930\0"u8, .. end > 0 ? version[..end] : "1.2.0"u8.ToArray()]);
             case 0x05:
                 SaveSettings();
                 return Done();
@@ -214,8 +225,11 @@ void Radio()
                 if (W(0) + d.Length - 4 > updateLength) return Done(false);
                 Put(UpdateAt + (int)W(0), d.AsSpan(4));
                 return Done();
-            case 0x43: // the image is checked; the radio would now install it and restart
-                return Done(updateLength > 0 && Calrivik.Cps.Firmware.Crc32.Compute(Get(UpdateAt, updateLength)) == updateCrc);
+            case 0x43: // the image is checked and installed: Info names its version from now on
+                var image = Get(UpdateAt, updateLength);
+                if (updateLength == 0 || Crc32.Compute(image) != updateCrc) return Done(false);
+                if (Installed(image) is { } v) Put(VersionAt, [.. System.Text.Encoding.ASCII.GetBytes(v), 0]);
+                return Done();
             case 0x50: // everything but the calibration
                 Erase(0, CalibrationAt);
                 Erase(CalibrationAt + Sector, Size - CalibrationAt - Sector);

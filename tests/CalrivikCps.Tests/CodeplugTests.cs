@@ -48,6 +48,18 @@ public class CodeplugTests
     }
 
     [Fact]
+    public void ContactWithoutNameIsWrittenUnderItsNumber()
+    {
+        var cp = new CodeplugData();
+        SampleCodeplug.Fill(cp);
+        cp.ContactList[0].Name = "";
+        var img = Blank();
+        cp.WriteTo(img);
+        var back = CodeplugData.Parse(img).ContactList.Single(c => c.Index == cp.ContactList[0].Index);
+        Assert.Equal(back.Number.ToString(), back.Name);
+    }
+
+    [Fact]
     public void ErasedImageParsesEmptyAndGrownAreaTailCountsAsChanged()
     {
         var img = Blank();

@@ -24,6 +24,8 @@ public class ContactFormatsTests
             ContactFormats.Write(back, b, format);
 
             Assert.Equal(format, found);
+            // With a byte-order mark, so that Excel reads the Cyrillic.
+            Assert.Equal("\uFEFF"u8.ToArray(), File.ReadAllBytes(a)[..3]);
             Assert.Empty(notes);
             Assert.Equal(records.Select(r => (r.Id, r.RadioName)), back.Select(r => (r.Id, r.RadioName)));
             // Whatever the format holds survives: a second write gives the same file.

@@ -1,5 +1,6 @@
 using Calrivik.Cps.Codeplug;
 using Calrivik.Cps.Contacts;
+using Calrivik.Cps.Firmware;
 using Calrivik.Cps.Radio;
 
 namespace Calrivik.Cps.Tests;
@@ -87,6 +88,24 @@ public class RadioLinkTests : IDisposable
         link.CloseCalibration();
         var closed = link.ReadCalibration();
         Assert.Equal((false, 77), (closed.MenuOpen, closed.Power[3, 2]));
+    }
+
+    [Fact]
+    public void UpdateIsTakenAndTheRadioThenNamesItsVersion()
+    {
+        var bytes = new byte[FirmwareImage.CodecOffset + FirmwareImage.CodecSize];
+        BitConverter.GetBytes(0x20001000u).CopyTo(bytes, 0);
+        BitConverter.GetBytes(FirmwareImage.ApplicationBase + 0x101).CopyTo(bytes, 4);
+        "Calrivik 1.3.0\0"u8.CopyTo(bytes.AsSpan(0x400));
+        var image = FirmwareImage.FromBytes(bytes).Padded();
+        using (var radio = new StandInRadio(StandInRadio.Stub(flash)))
+        using (var link = RadioLink.Open(radio.Port))
+        {
+            Assert.Equal("1.2.0", link.ReadInfo().Version);
+            link.UpdateFirmware(image, new Progress<double>());
+        }
+        using var again = new StandInRadio(StandInRadio.Stub(flash));
+        Assert.Equal("1.3.0", RadioLink.Open(again.Port).ReadInfo().Version);
     }
 
     [Fact]

@@ -1,4 +1,5 @@
 using System.Buffers.Binary;
+using System.Globalization;
 
 namespace Calrivik.Cps.Codeplug;
 
@@ -391,8 +392,8 @@ public sealed class CodeplugData
         for (int i = 0; i < MaxContacts; i++)
         {
             var raw = img.AtLogicalFlash(Contacts + (uint)(i * ContactSize), ContactSize);
-            // A first byte of 0xFF or 0 marks an empty contact slot, so a contact whose name is
-            // empty is not read back.
+            // A first byte of 0xFF or 0 marks an empty contact slot; WriteContacts names a
+            // contact without a name by its number, so it is read back.
             if (raw[0] == 0xFF || raw[0] == 0)
             {
                 continue;
@@ -435,7 +436,7 @@ public sealed class CodeplugData
             {
                 raw.Fill(0);
             }
-            Text.Write(raw[..0x10], c.Name);
+            Text.Write(raw[..0x10], c.Name.Length > 0 ? c.Name : c.Number.ToString(CultureInfo.InvariantCulture));
             BinaryPrimitives.WriteUInt32BigEndian(raw[0x10..], Bcd.FromInt(c.Number));
             raw[0x14] = (byte)c.Type;
             // Inverse of the read mapping: 0 gives 0x01, 1 gives 0x00 and 2 gives 0x02.

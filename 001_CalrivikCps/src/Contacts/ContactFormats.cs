@@ -91,7 +91,8 @@ public static class ContactFormats
             n++;
             sb.AppendLine(string.Join(",", keys.Select(k => cell(Get(r, k, n, Radio(keys), format == ContactFormat.OpenGd77)))));
         }
-        File.WriteAllText(path, sb.ToString());
+        // With a BOM, as ContactCsv.Export writes, so that Notepad and Excel see Unicode.
+        File.WriteAllText(path, sb.ToString(), new UTF8Encoding(encoderShouldEmitUTF8Identifier: true));
     }
 
     /// <summary>Без столбца позывного это список контактов рации, а не база абонентов.</summary>

@@ -185,9 +185,9 @@ public partial class BookPage : UserControl, IPage
             .ToList();
 
         // Keyed by ID so a later record with the same ID updates the row added earlier in this
-        // import instead of adding a duplicate. Throws if the book already holds two rows with one
-        // ID, such as two new rows left at ID 0.
-        var exists = rows.ToDictionary(r => r.Model.Id);
+        // import instead of adding a duplicate. Of two rows with one ID, such as two new rows left
+        // at ID 0, the first is kept.
+        var exists = rows.DistinctBy(r => r.Model.Id).ToDictionary(r => r.Model.Id);
 
         var added = 0;
         var updated = 0;
@@ -209,11 +209,10 @@ public partial class BookPage : UserControl, IPage
             {
                 if (rows.Count >= BookSize)
                 {
-                    // Counts every remaining filtered record as dropped, including ones that would
-                    // have matched an existing ID and only been updated.
-                    dropped = people.Count - added - updated;
+                    // Only this record is dropped; later ones may still update an existing ID.
+                    dropped++;
 
-                    break;
+                    continue;
                 }
 
                 Session.Current.Book.Add(entry);

@@ -157,12 +157,13 @@ public partial class CalibrationPage : UserControl, IPage
     {
         if (state is null) return;
         if (Grid.CurrentCell.Item is not CalRow row) return;
-        // Column 0 is the read-only frequency; power levels start at display index 1, hence the
-        // minus one below.
-        if (Grid.CurrentCell.Column is null || Grid.CurrentCell.Column.DisplayIndex == 0)
+        // Column 0 is the read-only frequency; power levels start at column 1, hence the minus
+        // one below. The place in Columns stays when the user drags a column elsewhere.
+        var column = Grid.Columns.IndexOf(Grid.CurrentCell.Column);
+        if (column <= 0)
             return;
 
-        Select(row.Index, Grid.CurrentCell.Column.DisplayIndex - 1);
+        Select(row.Index, column - 1);
     }
 
     private void Select(int f, int l)

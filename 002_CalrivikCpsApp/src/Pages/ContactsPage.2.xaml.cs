@@ -181,9 +181,8 @@ public partial class ContactsPage : UserControl, IPage
             var same = rows.FirstOrDefault(r => r.Number == record.Id && r.Model.Type == record.Type);
             if (same is not null) { same.Name = record.RadioName; updated++; continue; }
             var index = FreeIndex();
-            // Once the radio is full, every record not yet handled counts as overflow, including
-            // the current one. With 10 records, 3 added and 2 updated, overflow is 5.
-            if (index == 0) { overflow = records.Count - added - updated; break; }
+            // Once the radio is full, a new record counts as overflow; later ones may still update.
+            if (index == 0) { overflow++; continue; }
             var contact = record.ToRadio(index);
             cp.ContactList.Add(contact);
             // Same ordered insert as in OnAdd. It keeps the grid in index order without a full

@@ -273,6 +273,7 @@ public partial class FirmwarePage : UserControl, IPage
                     }
                     catch (IOException) { }
                     catch (UnauthorizedAccessException) { }
+                    catch (TimeoutException) { }
                     Thread.Sleep(2000);
                 }
                 return null;

@@ -88,7 +88,7 @@ public partial class SettingsPage : UserControl, IPage
         FrameworkElement control = s.Info.Kind switch
         {
             SettingKind.Toggle => Toggle(s),
-            SettingKind.Choice when s.Info.Choices is not null && s.Max < s.Info.Choices.Length => Choice(s),
+            SettingKind.Choice when s.Info.Choices is not null && s.Max < Names(s.Info).Length => Choice(s),
             _ => Number(s)
         };
         control.VerticalAlignment = VerticalAlignment.Center;
