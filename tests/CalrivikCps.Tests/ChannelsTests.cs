@@ -65,8 +65,7 @@ public class ChannelsTests
             net.Channels.Add(n);
         }
         cp.Networks.Add(net);
-        var img = new Image();
-        foreach (var r in Image.All) img.Set(r, Enumerable.Repeat((byte)0xFF, r.Length).ToArray(), true);
+        var img = CodeplugTests.Blank();
         cp.WriteTo(img);
 
         var back = Assert.Single(CodeplugData.Parse(img).Networks);

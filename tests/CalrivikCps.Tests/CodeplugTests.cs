@@ -4,7 +4,7 @@ namespace Calrivik.Cps.Tests;
 
 public class CodeplugTests
 {
-    static Image Blank()
+    internal static Image Blank()
     {
         var img = new Image();
         foreach (var r in Image.All) img.Set(r, Enumerable.Repeat((byte)0xFF, r.Length).ToArray(), true);
