@@ -124,8 +124,14 @@ void Radio()
             var v = BinaryPrimitives.ReadInt16LittleEndian(stored.AsSpan(i * 2));
             values[i] = v == -1 ? registry[i].Wiped : v;
         }
-        cal = [.. Get(CalibrationAt, 58), 0, 0, 0, 0, 0, 0];
         writing = false;
+        DropCalibration();
+    }
+
+    // The calibration as saved, with the menu closed and no buttons held.
+    void DropCalibration()
+    {
+        cal = [.. Get(CalibrationAt, 58), 0, 0, 0, 0, 0, 0];
         holdUntil = DateTime.MinValue;
     }
 
@@ -213,8 +219,7 @@ void Radio()
                 if (menu) Put(CalibrationAt, cal.AsSpan(0, 58));
                 return Flag(menu);
             case 0x38: // unsaved calibration is dropped
-                cal = [.. Get(CalibrationAt, 58), 0, 0, 0, 0, 0, 0];
-                holdUntil = DateTime.MinValue;
+                DropCalibration();
                 return Done();
             case 0x41:
                 if (W(0) > UpdateMax) return Done(false);
