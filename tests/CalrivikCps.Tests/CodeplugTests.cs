@@ -60,6 +60,14 @@ public class CodeplugTests
     }
 
     [Fact]
+    public void NameFillingTheFieldAndEndingInYaGivesOnlyItsLastLetterToTheTerminator()
+    {
+        var field = new byte[16];
+        Text.Write(field, "Абвгдежзийклмняя");
+        Assert.Equal("Абвгдежзийклмня", Text.Read(field));
+    }
+
+    [Fact]
     public void ErasedImageParsesEmptyAndGrownAreaTailCountsAsChanged()
     {
         var img = Blank();

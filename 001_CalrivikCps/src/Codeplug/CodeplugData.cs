@@ -222,7 +222,7 @@ public sealed class CodeplugData
         bool enable = c.OwnDmrId >= 1 && c.OwnDmrId <= MaxDmrId;
         raw[0x26] = (byte)(raw[0x26] & ~0x80 | (enable ? 0x80 : 0));
         raw[0x27] = (byte)(enable ? c.OwnDmrId >> 16 : 0);
-        raw[0x28] = (byte)(enable ? c.OwnDmrId >> 8 : 0x16);
+        raw[0x28] = (byte)(enable ? c.OwnDmrId >> 8 : 0);
         raw[0x29] = (byte)(enable ? c.OwnDmrId : 0);
     }
 

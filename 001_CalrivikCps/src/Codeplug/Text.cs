@@ -23,15 +23,16 @@ public static class Text
         return Cp1251.GetString(field[..end]);
     }
 
-    /// <summary>Поле заполняется 0xFF, текст обрезается по длине поля; если последний байт текста сам равен 0xFF, за ним ставится ноль, чтобы Read его не отбросил.</summary>
+    /// <summary>Поле заполняется 0xFF, текст обрезается по длине поля; если последний байт текста сам равен 0xFF, за ним ставится ноль, чтобы Read его не отбросил (текст во всё поле уступает нулю свой последний байт).</summary>
     public static void Write(Span<byte> field, string value)
     {
         field.Fill(0xFF);
         byte[] bytes = Cp1251.GetBytes(value ?? "");
         int count = Math.Min(bytes.Length, field.Length);
+        // A text that fills the field needs no terminator unless it ends in 0xFF: then its last
+        // byte gives way to the zero, or Read would drop every trailing 0xFF.
+        if (count > 0 && count == field.Length && bytes[count - 1] == 0xFF) count--;
         bytes.AsSpan(0, count).CopyTo(field);
-        // No terminator is written when the text fills the field exactly; Read then stops at the
-        // field length.
         if (count > 0 && count < field.Length && bytes[count - 1] == 0xFF) field[count] = 0;
     }
 
