@@ -173,7 +173,10 @@ public partial class App : Application
         {
             // --screenshots <folder> [dark]: renders the screens and quits.
             Theme.Apply(this, e.Args.Length > 2 && e.Args[2] == "dark");
-            Screenshots.Render(e.Args[1]);
+            // A failure is written to stderr and ends the run with code 1; no window may exist yet
+            // to show it, and nothing else would end the process.
+            try { Screenshots.Render(e.Args[1]); }
+            catch (Exception ex) { Console.Error.WriteLine(ex.Message); Shutdown(1); return; }
             Shutdown();
             return;
         }

@@ -105,7 +105,7 @@ public partial class MainWindow : Window
         // Versions are compared on Major.Minor.Build only; Build is -1 when the assembly has only
         // two parts, hence Math.Max. For example, a running 1.4 becomes 1.4.0, and a feed
         // installer of 1.4.1 is offered.
-        if (quiet || feed is null || FirmwareFeed.Installer(feed) is not (var file, var version) || running is null
+        if (quiet || busy || offering || feed is null || FirmwareFeed.Installer(feed) is not (var file, var version) || running is null
             || version <= new Version(running.Major, running.Minor, Math.Max(running.Build, 0))) return;
         var running2 = new Version(running.Major, running.Minor, Math.Max(running.Build, 0));
         var changes = FirmwareFeed.Describe(FirmwareFeed.ChangesSince(feed, running2, true), "CPS");
@@ -563,8 +563,13 @@ public partial class MainWindow : Window
                     // 0.25, 0.5 and 0.75.
                     progress.Report((i + 1.0) / Math.Max(1, dirty.Count + 1));
                 }
+                var fell = false;
                 foreach (var s in changedSettings)
-                    link.SetSetting(s.Info.Id, s.Value);
+                    fell |= link.SetSetting(s.Info.Id, s.Value) == 2;
+                // A value the radio adjusted is read back before the restart, so it is what gets kept.
+                if (fell)
+                    foreach (var held in link.ReadSettings())
+                        foreach (var s in changedSettings) if (s.Info.Id == held.Id) s.Value = held.Value;
                 link.ReloadAndRestart();
                 return dirty.Count;
             });
@@ -670,7 +675,12 @@ public partial class MainWindow : Window
         var dlg = new Microsoft.Win32.SaveFileDialog { Filter = "Кодплаг Волны (*.calrivik)|*.calrivik", FileName = $"{data.General.Callsign} {DateTime.Now:yyyy-MM-dd}.calrivik" };
         if (dlg.ShowDialog(this) == true)
         {
-            Session.Current.Image.Save(dlg.FileName);
+            try { Session.Current.Image.Save(dlg.FileName); }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                Message.Show(this, "Файл не сохранился", ex.Message, MessageKind.Error);
+                return;
+            }
             Status($"Сохранено: {dlg.FileName}");
         }
     }

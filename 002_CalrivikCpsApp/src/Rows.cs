@@ -221,8 +221,9 @@ public sealed class ChannelRow : Row
                 System.Globalization.NumberStyles.Number,
                 System.Globalization.CultureInfo.InvariantCulture, out var mhz))
             return false;
-        // A negative or too large value makes this cast throw or wrap, depending on the checked
-        // context; only the InBand check on the column catches the stored result.
+        // A negative or too large value would make the cast throw, so it is refused like text that
+        // is not a number; a value that fits is left to the InBand check on the column.
+        if (mhz < 0 || mhz > uint.MaxValue / 100000m) return false;
         f10Hz = (uint)Math.Round(mhz * 100000m);
         return true;
     }

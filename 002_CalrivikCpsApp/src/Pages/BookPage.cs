@@ -279,7 +279,15 @@ public partial class BookPage : UserControl, IPage
             return;
         }
 
-        ContactFormats.Write(rows.Select(r => r.Model.ToRecord()), dialog.FileName, ContactFormat.Radioddity);
+        try
+        {
+            ContactFormats.Write(rows.Select(r => r.Model.ToRecord()), dialog.FileName, ContactFormat.Radioddity);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            Message.Show(window, "Файл не сохранился", ex.Message + "\n\nЕсли он открыт в Excel, закройте его и попробуйте снова.", MessageKind.Warning);
+            return;
+        }
 
         window.Status($"Сохранено {rows.Count} записей: {dialog.FileName}");
     }

@@ -172,6 +172,8 @@ public partial class ContactsPage : UserControl, IPage
         List<ContactRecord> records;
         try { records = ContactFormats.Read(dialog.FileName, notes, out format); }
         catch (System.IO.InvalidDataException ex) { Message.Show(window, "Файл не прочитался", ex.Message, MessageKind.Warning); return; }
+        catch (Exception ex) when (ex is System.IO.IOException or UnauthorizedAccessException)
+        { Message.Show(window, "Файл не открылся", ex.Message + "\n\nЕсли он открыт в Excel, закройте его и попробуйте снова.", MessageKind.Warning); return; }
 
         var added = 0; var updated = 0; var overflow = 0;
         foreach (var record in records)
@@ -212,7 +214,9 @@ public partial class ContactsPage : UserControl, IPage
             FileName = format == ContactFormat.Fototec ? "user.csv" : "Контакты.csv"
         };
         if (dialog.ShowDialog(window) != true) return;
-        ContactFormats.Write(rows.Select(r => ContactRecord.FromRadio(r.Model)), dialog.FileName, format);
+        try { ContactFormats.Write(rows.Select(r => ContactRecord.FromRadio(r.Model)), dialog.FileName, format); }
+        catch (Exception ex) when (ex is System.IO.IOException or UnauthorizedAccessException)
+        { Message.Show(window, "Файл не сохранился", ex.Message + "\n\nЕсли он открыт в Excel, закройте его и попробуйте снова.", MessageKind.Warning); return; }
         window.Status($"Сохранено {rows.Count} контактов в формате «{ContactFormats.Title(format)}»: {dialog.FileName}");
     }
 

@@ -195,6 +195,8 @@ public partial class FirmwarePage : UserControl, IPage
         if (dialog.ShowDialog(window) != true) return;
         try { Choose(FirmwareImage.Load(dialog.FileName), Path.GetFileName(dialog.FileName)); }
         catch (InvalidDataException error) { Message.Show(window, "Этот файл не подходит", error.Message, MessageKind.Warning); }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException)
+        { Message.Show(window, "Файл не открылся", error.Message, MessageKind.Warning); }
     }
 
     private async void OnUpdate(object sender, RoutedEventArgs e)

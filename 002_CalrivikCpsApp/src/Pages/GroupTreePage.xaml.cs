@@ -252,7 +252,7 @@ public partial class GroupTreePage : UserControl, IPage
         AllList.ItemsSource = text.Length == 0
             ? candidates
             : candidates.Where(c => c.Name.Contains(text, StringComparison.CurrentCultureIgnoreCase)
-                                 || c.Detail.Contains(text)).ToList();
+                                 || c.Detail.Contains(text, StringComparison.CurrentCultureIgnoreCase)).ToList();
     }
 
     void OnFilter(object sender, TextChangedEventArgs e) => ApplyFilter();

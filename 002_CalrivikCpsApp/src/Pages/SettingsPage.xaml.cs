@@ -250,11 +250,16 @@ public partial class SettingsPage : UserControl, IPage
                     // 0.33, 0.67, 1.0.
                     progress.Report((i + 1.0) / changed.Count);
                 }
+                // An adjusted value is read back, so the page shows and keeps what the radio holds.
+                if (fell.Count > 0)
+                    foreach (Radio.RegistryEntry held in link.ReadSettings())
+                        foreach (SettingValue s in changed) if (s.Info.Id == held.Id) s.Value = held.Value;
                 return fell;
             });
             // Accepted only after every write returned, so a failure part way through leaves all
             // of them marked changed.
             foreach (SettingValue s in changed) s.Accept();
+            if (clamped.Count > 0) foreach (Action refresh in refreshers) refresh();
             UpdateButtons();
             window.Status($"Записано настроек: {changed.Count}. Они уже действуют в рации" + (clamped.Count > 0
                 ? ". Рация поправила вне допустимого: " + string.Join(", ", clamped) : ""));
