@@ -413,14 +413,13 @@ public sealed class CodeplugData
 
     void WriteContacts(Image img)
     {
-        Contact[] byIndex = ContactList.ToArray();
         // Indexes must be unique and 1-based. Contacts with an index outside 1..1024 are never
         // written.
-        var dict = byIndex.ToDictionary(c => c.Index);
+        var byIndex = ContactList.ToDictionary(c => c.Index);
         for (int i = 0; i < MaxContacts; i++)
         {
             var raw = img.AtLogicalFlash(Contacts + (uint)(i * ContactSize), ContactSize);
-            if (!dict.TryGetValue(i + 1, out var c))
+            if (!byIndex.TryGetValue(i + 1, out var c))
             {
                 if (raw[0] != 0xFF && raw[0] != 0)
                 {

@@ -113,16 +113,16 @@ public sealed class Image
         }
         foreach (var a in Areas)
         {
-            var was = GetArea(a);
-            if (was is null) continue;
-            var now = areasOriginal.GetValueOrDefault(a.Name);
-            for (int off = 0; off < was.Length; off += Flash4K.SectorSize)
+            var now = GetArea(a);
+            if (now is null) continue;
+            var was = areasOriginal.GetValueOrDefault(a.Name);
+            for (int off = 0; off < now.Length; off += Flash4K.SectorSize)
             {
-                var s = was.AsSpan(off, Flash4K.SectorSize);
+                var s = now.AsSpan(off, Flash4K.SectorSize);
                 // A sector beyond the end of the baseline, for example after the area grew, counts
                 // as changed.
-                if (now is null || off + Flash4K.SectorSize > now.Length ||
-                    !s.SequenceEqual(now.AsSpan(off, Flash4K.SectorSize)))
+                if (was is null || off + Flash4K.SectorSize > was.Length ||
+                    !s.SequenceEqual(was.AsSpan(off, Flash4K.SectorSize)))
                     yield return ((uint)(a.Address + off), s.ToArray());
             }
         }

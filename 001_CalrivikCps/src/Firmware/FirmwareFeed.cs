@@ -38,7 +38,7 @@ public static class FirmwareFeed
 
     // Общего тайм-аута нет: большой образ на медленном канале может идти долго,
     // зависание соединения ловится по тишине (Stall)
-    static readonly HttpClient Files = new() { Timeout = System.Threading.Timeout.InfiniteTimeSpan };
+    static readonly HttpClient Files = new() { Timeout = Timeout.InfiniteTimeSpan };
     // Ожидание заголовков и каждого чанка ограничено: двадцать секунд тишины считаются обрывом,
     // и загрузка повторяется с того же места
     static readonly TimeSpan Stall = TimeSpan.FromSeconds(20);
@@ -262,9 +262,9 @@ public static class FirmwareFeed
         // раньше".
         if (changes.Count > releases)
         {
-            var not = changes.Count - releases;
+            var older = changes.Count - releases;
             sb.Append("\n\nИ ещё ")
-              .Append(not).Append(' ').Append(Plural(not, "выпуск", "выпуска", "выпусков"))
+              .Append(older).Append(' ').Append(Plural(older, "выпуск", "выпуска", "выпусков"))
               .Append(" раньше, всё на updates.example/uv380");
         }
         return sb.ToString();

@@ -58,11 +58,11 @@ public sealed class FirmwareImage
     {
         // Scanning stops as soon as the 201st distinct byte value appears, so a real codec rarely
         // needs a full pass.
-        var ones = new HashSet<byte>();
+        var seen = new HashSet<byte>();
         foreach (var b in codec)
         {
-            ones.Add(b);
-            if (ones.Count > 200) return true;
+            seen.Add(b);
+            if (seen.Count > 200) return true;
         }
         return false;
     }

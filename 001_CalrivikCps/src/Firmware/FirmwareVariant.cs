@@ -129,8 +129,8 @@ public static class FirmwareVariant
         Version? gate = null;
         // Every row is scanned, and the last row of the line whose min ≤ number wins. Rows of one
         // line must therefore stay in ascending min order. For example, md9600 0.9.3 → 1.5.2.
-        foreach (var (ryd, min, low) in Levels)
-            if (ryd == line && number >= min) gate = low;
+        foreach (var (rowLine, min, low) in Levels)
+            if (rowLine == line && number >= min) gate = low;
         // A number below every min of its line falls back to the line's smallest level, for
         // example md9600 0.6.0 → 1.3.0.
         return gate ?? Levels.Where(r => r.line == line).Min(r => r.low);
@@ -172,12 +172,12 @@ public static class FirmwareVariant
     {
         // Matching variants, or an unknown version on either side, give no warning.
         if (radioVersion is null || imageVersion is null || Of(radioVersion) == Of(imageVersion)) return null;
-        const string Podpis = ". Модель видно на наклейке под аккумулятором. "
+        const string StickerHint = ". Модель видно на наклейке под аккумулятором. "
             + "Не та сборка путает кнопки, оставляет экран тёмным или неправильно управляет передатчиком.";
         // Two different MD-9600 boards get a milder message without the sticker hint.
         return IsMd9600(Of(radioVersion)) && IsMd9600(Of(imageVersion))
             ? $"В рации сборка для {Name(radioVersion)}, а файл для {Name(imageVersion)}. "
               + "Прошивка для чужой платы рацию не испортит, но на ней рация не будет ни принимать, ни передавать."
-            : $"В рации сборка для {Name(radioVersion)}, а файл для {Name(imageVersion)}{Podpis}";
+            : $"В рации сборка для {Name(radioVersion)}, а файл для {Name(imageVersion)}{StickerHint}";
     }
 }

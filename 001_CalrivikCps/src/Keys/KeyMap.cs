@@ -75,8 +75,8 @@ public sealed class KeyMap
     /// <summary>Функции, поставленные на клавишу, которая их не выполняет.</summary>
     public IEnumerable<string> Check(string? version)
     {
-        var jack = FirmwareVariant.IsMd9600(FirmwareVariant.Of(version));
-        var side = jack ? "P1 или P2" : "SK1 или SK2";
+        var md9600 = FirmwareVariant.IsMd9600(FirmwareVariant.Of(version));
+        var side = md9600 ? "P1 или P2" : "SK1 или SK2";
         for (int slot = 0; slot < Count; slot++)
         {
             // Slots 0 to 3 alternate short and long presses of the two side keys.
@@ -85,7 +85,7 @@ public sealed class KeyMap
                 KeyFunctions.MonitorHold when slot is not (1 or 3) => $"ставится на долгое нажатие {side}",
                 KeyFunctions.MonitorToggle when slot is not (0 or 2) => $"ставится на короткое нажатие {side}",
                 KeyFunctions.SecondPtt when slot is not (< 4 or Mixed or Mixed + 1) =>
-                    $"ставится на {(jack ? side : "боковую клавишу")}",
+                    $"ставится на {(md9600 ? side : "боковую клавишу")}",
                 _ => null,
             };
             if (problem != null)

@@ -30,9 +30,8 @@ public sealed record SettingInfo(
         // Whole-number Scale and Offset give whole results, so no decimals are shown; a step like
         // 0.1 or 0.5 shows up to two decimals. The format follows the current culture, so the
         // decimal separator may be a comma.
-        string s = v.ToString(Scale % 1 == 0 && Offset % 1 == 0 ? "0" : "0.0#",
-                              CultureInfo.CurrentCulture);
-        return s;
+        return v.ToString(Scale % 1 == 0 && Offset % 1 == 0 ? "0" : "0.0#",
+                          CultureInfo.CurrentCulture);
     }
 }
 
