@@ -43,7 +43,7 @@ public static class NetworkLogos
         var large = area[4] == 2 && area[5] == Size;
         if (!large && !(area[4] == 1 && area[5] == SmallSize)) return;
         foreach (var n in cp.Networks.Where(n =>
-            n.Index is >= 0 and < 68 && area[8 + n.Index] == 1))
+            n.Index is >= 0 and < CodeplugData.MaxNetworks && area[8 + n.Index] == 1))
         {
             // Slot offset example: large slot 3 starts at 256 + 3 × 896 = 2944.
             var p = HeaderSize + n.Index * (large ? LargeBytes : SmallBytes);
@@ -55,7 +55,7 @@ public static class NetworkLogos
 
     public static byte[]? Build(CodeplugData cp, bool radioHasLogos, bool large)
     {
-        var nets = cp.Networks.Where(n => n.Logo is not null && n.Index is >= 0 and < 68).ToList();
+        var nets = cp.Networks.Where(n => n.Logo is not null && n.Index is >= 0 and < CodeplugData.MaxNetworks).ToList();
         // If the radio already had a logo area, an empty one is still built, so removing the last
         // logo gets written back.
         if (nets.Count == 0 && !radioHasLogos) return null;
@@ -139,8 +139,7 @@ public static class NetworkLogos
 
     private static ushort[] Double(ReadOnlySpan<byte> small)
     {
-        // HeaderSize is 256, which here equals the 16 × 16 pixel count.
-        var h = new ushort[HeaderSize];
+        var h = new ushort[SmallSize * SmallSize];
         for (int i = 0; i < h.Length; i++) h[i] = (ushort)(small[i * 2] << 8 | small[i * 2 + 1]);
         return Double(h);
     }
@@ -204,7 +203,7 @@ public static class NetworkLogos
         for (int i = 0; i < PaletteColours; i++)
         {
             // Unused palette entries are filled with the key colour.
-            var c = i < palette.Count ? palette[i] : (ushort)0xF81F;
+            var c = i < palette.Count ? palette[i] : Transparent;
             a[i * 2] = (byte)(c >> 8); a[i * 2 + 1] = (byte)c;
         }
         int o = PaletteColours * 2;

@@ -28,8 +28,8 @@ public static class OpenGd77Csv
                 string name = line.Get("Contact Name");
                 // A row with a non-numeric, zero or over-24-bit ID is reported and skipped before
                 // the 1024 cap is checked, so bad rows never use up a slot.
-                if (!uint.TryParse(line.Get("ID"), out uint id) || id is 0 or > 0xFFFFFF) { problems.Add($"Contacts.csv, строка {line.Line}: ID «{line.Get("ID")}» не число от 1 до {0xFFFFFFu}"); continue; }
-                if (cp.ContactList.Count >= 1024) { problems.Add($"Contacts.csv: контактов больше {1024}, остальные не вошли"); break; }
+                if (!uint.TryParse(line.Get("ID"), out uint id) || id is 0 or > CodeplugData.MaxDmrId) { problems.Add($"Contacts.csv, строка {line.Line}: ID «{line.Get("ID")}» не число от 1 до {CodeplugData.MaxDmrId}"); continue; }
+                if (cp.ContactList.Count >= CodeplugData.MaxContacts) { problems.Add($"Contacts.csv: контактов больше {CodeplugData.MaxContacts}, остальные не вошли"); break; }
                 // Index is 1-based and dense: it equals the list position, so the IDs skipped
                 // above leave no gaps.
                 cp.ContactList.Add(new Contact
@@ -54,19 +54,19 @@ public static class OpenGd77Csv
             cp.TgListList.Clear();
             foreach (Row line in tgTable.Rows)
             {
-                if (cp.TgListList.Count >= 76) { problems.Add($"TG_Lists.csv: списков больше {76}, остальные не вошли"); break; }
+                if (cp.TgListList.Count >= CodeplugData.MaxTgLists) { problems.Add($"TG_Lists.csv: списков больше {CodeplugData.MaxTgLists}, остальные не вошли"); break; }
 
                 // Index is 1-based, as channels refer to TG lists by this number.
                 var list = new TgList { Index = cp.TgListList.Count + 1, Name = Fit(line.Get("TG List Name"), "TG_Lists.csv", line.Line, problems) };
 
                 // До 32 контактов в строке: Contact1…Contact32.
-                for (int slot = 1; slot <= 32; slot++)
+                for (int slot = 1; slot <= CodeplugData.ContactsPerTgList; slot++)
                 {
-                    string number = line.Get($"Contact{slot}");
-                    if (number.Length == 0) continue;
+                    string contactName = line.Get($"Contact{slot}");
+                    if (contactName.Length == 0) continue;
                     // Cells hold contact names, not numbers; matching is case-insensitive and the
                     // first contact with a given name wins.
-                    if (contactByName.TryGetValue(number, out int group)) list.Contacts.Add(group); else problems.Add($"TG_Lists.csv, «{list.Name}»: нет контакта «{number}»");
+                    if (contactByName.TryGetValue(contactName, out int contact)) list.Contacts.Add(contact); else problems.Add($"TG_Lists.csv, «{list.Name}»: нет контакта «{contactName}»");
                 }
                 cp.TgListList.Add(list);
             }
@@ -89,7 +89,7 @@ public static class OpenGd77Csv
                 // Checked after the Rx parse, so unparsable rows are reported individually instead
                 // of being folded into the overflow message.
                 uint tx = Mhz(line.Get("Tx Frequency"), out uint transmitter) ? transmitter : rx;
-                if (cp.Channels.Count >= 1024) { problems.Add($"Channels.csv: каналов больше {1024}, остальные не вошли"); break; }
+                if (cp.Channels.Count >= CodeplugData.MaxChannels) { problems.Add($"Channels.csv: каналов больше {CodeplugData.MaxChannels}, остальные не вошли"); break; }
                 bool digital = line.Get("Channel Type").StartsWith("Digital", StringComparison.OrdinalIgnoreCase);
                 var imported = new Channel
                 {
@@ -104,24 +104,24 @@ public static class OpenGd77Csv
                     SkipInNetworkScan = Yes(line.Get("Zone Skip")), SkipInAllScan = Yes(line.Get("All Skip")),
                     Power = PowerOf(line.Get("Power")),
                     TotSeconds15 = int.TryParse(line.Get("TOT"), out int tot) && tot > 0 ? (byte)Math.Min(255, (tot + 14) / 15) : (byte)0, //секунды округляются вверх до шага 15 с
-                    OwnDmrId = uint.TryParse(line.Get("DMR ID"), out uint who) && who <= 0xFFFFFF ? who : 0u,
+                    OwnDmrId = uint.TryParse(line.Get("DMR ID"), out uint who) && who <= CodeplugData.MaxDmrId ? who : 0u,
                 };
 
                 // Тоны есть только у аналоговых каналов.
                 if (!digital) { imported.RxTone = ToneOf(line.Get("RX Tone"), "Channels.csv", line.Line, problems); imported.TxTone = ToneOf(line.Get("TX Tone"), "Channels.csv", line.Line, problems); }
 
                 //Цифровому каналу — контакт и список групп по имени; «None» — без привязки.
-                string id = line.Get("Contact");
+                string contactName = line.Get("Contact");
                 // Analogue channels ignore the Contact and TG List columns even when they are
                 // filled in.
-                if (digital && id.Length > 0 && !id.Equals("None", StringComparison.OrdinalIgnoreCase))
+                if (digital && contactName.Length > 0 && !contactName.Equals("None", StringComparison.OrdinalIgnoreCase))
                 {
-                    if (contactByName.TryGetValue(id, out int group)) imported.Contact = group; else problems.Add($"Channels.csv, «{channel}»: нет контакта «{id}»");
+                    if (contactByName.TryGetValue(contactName, out int contact)) imported.Contact = contact; else problems.Add($"Channels.csv, «{channel}»: нет контакта «{contactName}»");
                 }
-                string scan = line.Get("TG List");
-                if (digital && scan.Length > 0 && !scan.Equals("None", StringComparison.OrdinalIgnoreCase))
+                string tgListName = line.Get("TG List");
+                if (digital && tgListName.Length > 0 && !tgListName.Equals("None", StringComparison.OrdinalIgnoreCase))
                 {
-                    if (tgByName.TryGetValue(scan, out int list)) imported.TgList = list; else problems.Add($"Channels.csv, «{channel}»: нет списка групп «{scan}»");
+                    if (tgByName.TryGetValue(tgListName, out int list)) imported.TgList = list; else problems.Add($"Channels.csv, «{channel}»: нет списка групп «{tgListName}»");
                 }
                 cp.Channels.Add(imported);
                 // Both the raw CSV name and the fitted name are registered, so Zones.csv matches
@@ -149,11 +149,11 @@ public static class OpenGd77Csv
             cp.Networks.Clear();
             foreach (Row line in zonesTable.Rows)
             {
-                if (cp.Networks.Count >= 68) { problems.Add($"Zones.csv: зон больше {68}, остальные не вошли"); break; }
+                if (cp.Networks.Count >= CodeplugData.MaxNetworks) { problems.Add($"Zones.csv: зон больше {CodeplugData.MaxNetworks}, остальные не вошли"); break; }
                 // Index -1 is set for every imported zone; the shown code never sets it to
                 // anything else.
                 var network = new Network { Index = -1, Name = Fit(line.Get("Zone Name"), "Zones.csv", line.Line, problems) };
-                for (int member = 1; member <= 80; member++)
+                for (int member = 1; member <= CodeplugData.ChannelsPerNetwork; member++)
                 {
                     string name = line.Get($"Channel{member}");
                     if (name.Length == 0) continue;
@@ -207,9 +207,9 @@ public static class OpenGd77Csv
     static ushort ToneOf(string text, string file, int line, List<string> problems)
     {
         // 0xFFFF means no tone; both the empty and the failed cases return it.
-        if (text.Length == 0 || text.Equals("None", StringComparison.OrdinalIgnoreCase)) return 0xFFFF;
+        if (text.Length == 0 || text.Equals("None", StringComparison.OrdinalIgnoreCase)) return Tone.None;
         if (Tone.TryParse(text, out ushort value)) return value;
-        problems.Add($"{file}, строка {line}: тон «{text}» не разобран, канал без тона"); return 0xFFFF;
+        problems.Add($"{file}, строка {line}: тон «{text}» не разобран, канал без тона"); return Tone.None;
     }
 
     /// <summary>Строка по имени столбца: ключи без учёта регистра, нет столбца — пустая строка.</summary>

@@ -42,16 +42,16 @@ public static class SampleCodeplug
     /// <summary>Картинка 32×32: круг с поперечной полосой, вне круга — фон.</summary>
     public static ushort[] Logo()
     {
-        var bits = new ushort[1024];
+        var bits = new ushort[NetworkLogos.Pixels];
         for (int n = 0; n < bits.Length; n++)
         {
-            int x = n % 32, y = n / 32;
+            int x = n % NetworkLogos.Size, y = n / NetworkLogos.Size;
             // Centre-relative doubled coordinates, so the pixel centres lie symmetrically from -31
             // to 31. For example, x=0 gives u=-31.
             int u = 2*x - 31, v = 2*y - 31;
-            // Outside the radius, 0xF81F fills the background. The band covers rows 14–17 and
+            // Outside the radius, the transparency key fills the background. The band covers rows 14–17 and
             // columns 8–23, in 16-bit colour values.
-            bits[n] = u*u + v*v > 31 * 31 ? (ushort)0xF81F : y is >= 14 and <= 17 && x is > 7 and < 24 ? (ushort)0xFFFF : (ushort)0x2B7C;
+            bits[n] = u*u + v*v > 31 * 31 ? NetworkLogos.Transparent : y is >= 14 and <= 17 && x is > 7 and < 24 ? (ushort)0xFFFF : (ushort)0x2B7C;
         }
         return bits;
     }

@@ -21,10 +21,10 @@ public static class BrandmeisterGroups
     /// One shared client for all calls; a request that runs past 30 seconds is cancelled and lands
     /// in the fallback path as a TaskCanceledException.
     /// </summary>
-    private static readonly HttpClient Http = new() { Timeout = System.TimeSpan.FromSeconds(30) };
+    private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(30) };
 
     /// <summary>Страна берётся из кода группы: 2501 — Россия, 250013 — Саранск. Без сети — тот же отбор из запасного списка.</summary>
-    public static async System.Threading.Tasks.Task<(System.Collections.Generic.IReadOnlyList<(uint Id, string Name)> Groups, bool Online)> GetRussiaAsync(System.Threading.CancellationToken cancel = default)
+    public static async Task<(IReadOnlyList<(uint Id, string Name)> Groups, bool Online)> GetRussiaAsync(CancellationToken cancel = default)
     {
         try
         {
@@ -54,11 +54,11 @@ public static class BrandmeisterGroups
     }
 
     /// <summary>Из полного списка оставляет группы России, по номеру и без лишней приставки в имени.</summary>
-    public static System.Collections.Generic.List<(uint Id, string Name)> Pick(System.Collections.Generic.IEnumerable<(uint Id, string Name)> all)
+    public static List<(uint Id, string Name)> Pick(IEnumerable<(uint Id, string Name)> all)
     {
         // The filter is textual on the decimal form, so 2501, 25011 and 2501917 all pass, while
         // 250 followed by nothing still passes too.
-        var groups = all.Where(g => g.Id.ToString().StartsWith("250", System.StringComparison.Ordinal))
+        var groups = all.Where(g => g.Id.ToString().StartsWith("250", StringComparison.Ordinal))
             .Select(g => (g.Id, ShortName(g.Id, g.Name)))
             .OrderBy(g => g.Id)
             .ToList();
@@ -77,7 +77,7 @@ public static class BrandmeisterGroups
         // "X".
         foreach (var prefix in new[] { "Russia /", "Russia/", "Russia -" })
         {
-            if (n.StartsWith(prefix, System.StringComparison.OrdinalIgnoreCase))
+            if (n.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
             {
                 n = n.Substring(prefix.Length).Trim();
             }
@@ -94,7 +94,7 @@ public static class BrandmeisterGroups
     }
 
     /// <summary>Дописывает в список только то, чего в нём нет по номеру группы: переливка того же самого не раздувает список.</summary>
-    public static (int Added, int Skipped) AddTo(CodeplugData cp, System.Collections.Generic.IEnumerable<(uint Id, string Name)> groups)
+    public static (int Added, int Skipped) AddTo(CodeplugData cp, IEnumerable<(uint Id, string Name)> groups)
     {
         // Only group contacts count as duplicates; a private contact with the same number does not
         // block adding the group.
@@ -116,14 +116,14 @@ public static class BrandmeisterGroups
 
             // Slots 1 to 1024 are the contact range; existing entries keep their indices and new
             // ones fill the gaps.
-            while (index <= 1024 && slots.Contains(index)) // занятые номера не трогают
+            while (index <= CodeplugData.MaxContacts && slots.Contains(index)) // занятые номера не трогают
             {
                 index++;
             }
 
             // Once the slots run out, every remaining new group is counted as skipped, not only
             // the first one.
-            if (index > 1024)
+            if (index > CodeplugData.MaxContacts)
             {
                 skipped++; // список полон, достроить не на что
                 continue;

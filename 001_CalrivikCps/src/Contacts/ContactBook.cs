@@ -43,7 +43,7 @@ public static class ContactBook
     /// (917504 - 32) / 96 = 9557 entries at most.
     /// </summary>
     public const int MaxEntries = (Size - HeaderSize) / RecordSize;
-    public const int SectorSize = 4096;
+    public const int SectorSize = Flash4K.SectorSize;
 
     /// <summary>Сколько записей в уже записанной памяти; -1, если заголовок не наш.</summary>
     public static int CountIn(ReadOnlySpan<byte> header)
@@ -127,7 +127,7 @@ public static class ContactBook
     public static string Problem(BookEntry e)
     {
         // 16777215 is the largest 24-bit value.
-        if (e.Id is 0 or > 16_777_215)
+        if (e.Id is 0 or > CodeplugData.MaxDmrId)
         {
             return "ID от 1 до 16777215";
         }

@@ -10,7 +10,7 @@ public static class ContactCsv
 {
     private const string Header = "Номер;Имя;ID;Тип;Слот";
 
-    public static void Export(System.Collections.Generic.IEnumerable<Contact> contacts, string path)
+    public static void Export(IEnumerable<Contact> contacts, string path)
     {
         var sb = new StringBuilder();
         sb.AppendLine(Header);
@@ -21,20 +21,20 @@ public static class ContactCsv
                 .Append(c.TimeslotOverride == 0 ? "" : c.TimeslotOverride.ToString(CultureInfo.InvariantCulture)).AppendLine();
         }
         // Export writes every field except the name without quoting.
-        System.IO.File.WriteAllText(path, sb.ToString(), new UTF8Encoding(encoderShouldEmitUTF8Identifier: true)); // BOM — чтобы и блокнот увидел, что юникод
+        File.WriteAllText(path, sb.ToString(), new UTF8Encoding(encoderShouldEmitUTF8Identifier: true)); // BOM — чтобы и блокнот увидел, что юникод
     }
 
-    public static System.Collections.Generic.List<Contact> Import(string path, System.Collections.Generic.List<string> problems)
+    public static List<Contact> Import(string path, List<string> problems)
     {
         // A BOM, if present, is stripped by the reader, so the header check still matches "Номер".
-        var rows = System.IO.File.ReadAllLines(path, Encoding.UTF8);
-        var result = new System.Collections.Generic.List<Contact>();
+        var rows = File.ReadAllLines(path, Encoding.UTF8);
+        var result = new List<Contact>();
         for (int r = 0; r < rows.Length; r++)
         {
             var line = rows[r].Trim();
             // A header is skipped only on the first line; a blank line anywhere is skipped without
             // a message.
-            if (line.Length == 0 || (r == 0 && line.StartsWith("Номер", System.StringComparison.OrdinalIgnoreCase)))
+            if (line.Length == 0 || (r == 0 && line.StartsWith("Номер", StringComparison.OrdinalIgnoreCase)))
             {
                 continue;
             }
@@ -45,7 +45,7 @@ public static class ContactCsv
                 problems.Add($"строка {r + 1}: мало полей");
                 continue;
             }
-            if (!uint.TryParse(f[2], out var id) || id == 0 || id > 16_777_215)
+            if (!uint.TryParse(f[2], out var id) || id == 0 || id > CodeplugData.MaxDmrId)
             {
                 problems.Add($"строка {r + 1}: ID \"{f[2]}\" не число от 1 до 16777215");
                 continue;
@@ -99,9 +99,9 @@ public static class ContactCsv
     /// </summary>
     internal static string Quote(string s) => s.Contains(';') || s.Contains(',') || s.Contains('"') ? "\"" + s.Replace("\"", "\"\"") + "\"" : s;
 
-    internal static System.Collections.Generic.List<string> Split(string line)
+    internal static List<string> Split(string line)
     {
-        var result = new System.Collections.Generic.List<string>();
+        var result = new List<string>();
         var field = new StringBuilder();
         bool quoted = false;
         for (int i = 0; i < line.Length; i++)

@@ -61,7 +61,7 @@ public static class ContactFormats
             {
                 Set(record, keys[c], f[c]);
             }
-            if (record.Id is 0 or > 16_777_215)
+            if (record.Id is 0 or > CodeplugData.MaxDmrId)
             {
                 notes.Add($"строка {r + 1}: ID \"{f[Array.FindIndex(keys, IsId)]}\" не число от 1 до 16777215");
                 continue;

@@ -22,7 +22,7 @@ public sealed class ContactRecord
             // For private contacts with a callsign, the name is the callsign plus the first word
             // of the name, e.g. "R1ABC Ivan".
             var candidate = Type == CallType.Private && Callsign.Length > 0
-                ? $"{Callsign} {Name.Split(' ', System.StringSplitOptions.RemoveEmptyEntries).FirstOrDefault()}".Trim()
+                ? $"{Callsign} {Name.Split(' ', StringSplitOptions.RemoveEmptyEntries).FirstOrDefault()}".Trim()
                 : Name.Length > 0 ? Name : Callsign;
             // The cut is by characters, to the 16 the radio shows.
             return candidate.Length <= 16 ? candidate : candidate[..16];
@@ -33,7 +33,7 @@ public sealed class ContactRecord
     public static ContactRecord FromRadio(Contact c)
     {
         var record = new ContactRecord { Id = c.Number, Type = c.Type, TimeslotOverride = c.TimeslotOverride };
-        var parts = c.Name.Split(' ', 2, System.StringSplitOptions.RemoveEmptyEntries);
+        var parts = c.Name.Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
         // Only an ASCII first word that contains a digit counts as a callsign; "Ivan Petrov" stays
         // whole as the name.
         if (c.Type == CallType.Private && parts.Length > 0 && parts[0].Any(char.IsDigit)

@@ -1,3 +1,4 @@
+using Calrivik.Cps.Codeplug;
 using Calrivik.Cps.Firmware;
 
 namespace Calrivik.Cps.Radio;
@@ -105,7 +106,7 @@ public static class VoicePack
         var erase = 0xAF000u; // the start of the sector the pack begins in
         // Rounds up to whole 4 KiB sectors from 0xAF000. The pack starts 0x400 into that sector,
         // so a 10000-byte pack needs 0x400 + 10000 = 11024 bytes, which is 3 sectors, 12288 bytes.
-        var size = (int)((Address + pack.Length - erase + 0xFFF) / 0x1000 * 0x1000);
+        var size = (int)((Address + pack.Length - erase + Flash4K.SectorSize - 1) / Flash4K.SectorSize * Flash4K.SectorSize);
         // Sectors are written whole, so the bytes before and after the pack are read first and
         // written back as they were.
         var whole = link.ReadFlash(
@@ -115,12 +116,12 @@ public static class VoicePack
         pack.CopyTo(whole, (int)(Address - erase));
 
         link.BeginWriting();
-        for (long at = 0; at < size; at += 0x1000)
+        for (long at = 0; at < size; at += Flash4K.SectorSize)
         {
-            link.WriteSector(erase + (uint)at, whole.AsSpan((int)at, 0x1000));
+            link.WriteSector(erase + (uint)at, whole.AsSpan((int)at, Flash4K.SectorSize));
             // Reading takes 0–30% of the progress and writing 30–95%; the rest is the setting and
             // the restart.
-            progress?.Report(0.3 + 0.65 * (at + 0x1000) / size);
+            progress?.Report(0.3 + 0.65 * (at + Flash4K.SectorSize) / size);
         }
 
         // turn the voice prompts on, so the pack is heard

@@ -31,7 +31,7 @@ public static class SettingsCatalog
         new(1, Radio, "Двойной приём", SettingKind.Toggle, Hint: "Слушать оба канала, A и B, по очереди"),
         new(40, Radio, "Мощность по умолчанию", SettingKind.Choice, Choices: Firmware.PowerLevels.Radio5W,
             Hint: "Для каналов без своей мощности, у них в таблице каналов стоит «общая»"),
-        new(83, Radio, "Передача на всех частотах рации", SettingKind.Toggle,
+        new(FactoryTxId, Radio, "Передача на всех частотах рации", SettingKind.Toggle,
             Hint: "Выключено: передача только на радиолюбительских 144-146 и 430-440 МГц. Включено: " +
                   "на всех заводских 136-174 и 400-480 МГц, под вашу ответственность"),
         new(43, Radio, "Запрет передачи", SettingKind.Toggle, Hint: "Рация только принимает"),
@@ -92,8 +92,8 @@ public static class SettingsCatalog
         new(86, Audio, "Сигнал конца приёма на FM", SettingKind.Toggle,
             Hint: "Когда собеседник отпустил PTT. Звучит, если в меню рации включён «Сигнал приёма»"),
         new(87, Audio, "Сигнал конца приёма на DMR", SettingKind.Toggle, Hint: "То же на цифровых каналах"),
-        new(32, Audio, "Микрофон DMR", SettingKind.Number, Unit: "из 15"),
-        new(33, Audio, "Микрофон FM", SettingKind.Number, Unit: "из 15"),
+        new(MicDmr, Audio, "Микрофон DMR", SettingKind.Number, Unit: "из 15"),
+        new(MicFm, Audio, "Микрофон FM", SettingKind.Number, Unit: "из 15"),
         new(34, Audio, "Порог VOX", SettingKind.Number, Hint: "Меньше - срабатывает от более тихого голоса. Включается VOX в свойствах канала"),
         new(35, Audio, "Хвост VOX", SettingKind.Number, Unit: "с", Scale: 0.5, Offset: -0.5),
         // Сканирование
@@ -148,11 +148,11 @@ public static class SettingsCatalog
         // Without a version, or for any other id, the plain catalog entry is returned, so the
         // microphone levels then keep their "из 15" unit.
         if (info is null || version is null || (id != MicDmr && id != MicFm)) return info;
-        bool pairLess = Firmware.FirmwareVariant.IsMd9600(Firmware.FirmwareVariant.Of(version));
+        bool md9600 = Firmware.FirmwareVariant.IsMd9600(Firmware.FirmwareVariant.Of(version));
         // The base level differs by id and by whether the variant is MD9600. Example: DMR
         // microphone, not MD9600, gives dB 5, so Offset is -15 and raw 5 shows 0 dB with a 3 dB
         // step.
-        int dB = id == MicDmr ? (pairLess ? 8 : 5) : (pairLess ? 6 : 4);
+        int dB = id == MicDmr ? (md9600 ? 8 : 5) : (md9600 ? 6 : 4);
         // The with expression copies the record, so the shared entry in All is left unchanged.
         return info with { Unit = "дБ", Scale = 3, Offset = -3 * dB };
     }
