@@ -63,7 +63,7 @@ internal static class A11y
                 var content = column.GetCellContent(grid.CurrentItem);
                 if (content is ComboBox combo) { combo.Focus(); combo.IsDropDownOpen = true; }
                 else if (content is TextBox box) { box.Focus(); box.SelectAll(); }
-            }, System.Windows.Threading.DispatcherPriority.Input);
+            }, DispatcherPriority.Input);
         }
     }
 
@@ -71,7 +71,7 @@ internal static class A11y
     {
         // Scroll bar parts inside templates are skipped so their arrows and thumbs get no borrowed
         // names.
-        if (sender is not FrameworkElement el || el.TemplatedParent is System.Windows.Controls.Primitives.ScrollBar)
+        if (sender is not FrameworkElement el || el.TemplatedParent is ScrollBar)
             return;
         var tooltip = el.ToolTip as string;
         if (string.IsNullOrEmpty(el.GetValue(AutomationProperties.NameProperty)?.ToString()))
@@ -209,15 +209,15 @@ internal static class LogoPicture
         var visual = new System.Windows.Media.DrawingVisual();
         System.Windows.Media.RenderOptions.SetBitmapScalingMode(visual, System.Windows.Media.BitmapScalingMode.HighQuality);
         using (var dc = visual.RenderOpen())
-            dc.DrawImage(bitmap, new System.Windows.Rect((32 - fit.Width) / 2, (32 - fit.Height) / 2, fit.Width, fit.Height));
-        var bitmap32 = new System.Windows.Media.Imaging.RenderTargetBitmap(32, 32, 96, 96, System.Windows.Media.PixelFormats.Pbgra32);
+            dc.DrawImage(bitmap, new System.Windows.Rect((NetworkLogos.Size - fit.Width) / 2, (NetworkLogos.Size - fit.Height) / 2, fit.Width, fit.Height));
+        var bitmap32 = new System.Windows.Media.Imaging.RenderTargetBitmap(NetworkLogos.Size, NetworkLogos.Size, 96, 96, System.Windows.Media.PixelFormats.Pbgra32);
         bitmap32.Render(visual);
-        var pixels = new byte[32 * 32 * 4];
-        bitmap32.CopyPixels(pixels, 32 * 4, 0);
+        var pixels = new byte[NetworkLogos.Pixels * 4];
+        bitmap32.CopyPixels(pixels, NetworkLogos.Size * 4, 0);
         // Pbgra32 is premultiplied BGRA: undo the premultiplication and
         // reorder to RGBA.
         var rgba = new byte[pixels.Length];
-        for (var i = 0; i < 32 * 32; i++)
+        for (var i = 0; i < NetworkLogos.Pixels; i++)
         {
             var alpha = pixels[i * 4 + 3];
             rgba[i * 4] = Unmultiply(pixels[i * 4 + 2], alpha);
@@ -231,13 +231,13 @@ internal static class LogoPicture
     // A logo drawn as a bitmap; pixels in the transparent colour stay transparent.
     public static System.Windows.Media.Imaging.BitmapSource ToBitmap(ushort[] logo)
     {
-        var pixels = new byte[32 * 32 * 4];
-        for (var i = 0; i < 32 * 32; i++)
+        var pixels = new byte[NetworkLogos.Pixels * 4];
+        for (var i = 0; i < NetworkLogos.Pixels; i++)
         {
             var value = logo[i];
             // 0xF81F is full red plus full blue in 5-6-5; such pixels keep the all-zero bytes of
             // the array, which read as fully transparent in Bgra32.
-            if (value == 0xF81F) continue;          // left transparent
+            if (value == NetworkLogos.Transparent) continue;          // left transparent
             // Each 5-bit or 6-bit field is widened to 0..255, so full intensity stays 255: red 31
             // gives 31*255/31 = 255, green 32 gives 32*255/63 = 129.
             pixels[i * 4] = (byte)((value & 0x1F) * 255 / 31);          // B
@@ -245,8 +245,8 @@ internal static class LogoPicture
             pixels[i * 4 + 2] = (byte)((value >> 11) * 255 / 31);       // R
             pixels[i * 4 + 3] = 255;
         }
-        var result = System.Windows.Media.Imaging.BitmapSource.Create(32, 32,
-            96, 96, System.Windows.Media.PixelFormats.Bgra32, null, pixels, 32 * 4);
+        var result = System.Windows.Media.Imaging.BitmapSource.Create(NetworkLogos.Size, NetworkLogos.Size,
+            96, 96, System.Windows.Media.PixelFormats.Bgra32, null, pixels, NetworkLogos.Size * 4);
         // Frozen so the bitmap can be shared, including with other threads, and cannot be changed
         // afterwards.
         result.Freeze();

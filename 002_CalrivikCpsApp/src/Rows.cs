@@ -78,7 +78,7 @@ public sealed class ChannelRow : Row
 
     // What the channel transmits at: its tone for FM, its contact for DMR.
     public string Target => Model.Mode == ChannelMode.Fm
-        ? (Model.TxTone == 0xffff ? "" : $"тон {Tone.Format(Model.TxTone)}")
+        ? (Model.TxTone == Tone.None ? "" : $"тон {Tone.Format(Model.TxTone)}")
         : Session.Current.Codeplug?.ContactList.FirstOrDefault(x => x.Index == Model.Contact) is { } c
             ? $"{c.Name} ({c.Number})"
             : "";
@@ -158,13 +158,13 @@ public sealed class ChannelRow : Row
     public int TgList
     {
         get => Model.TgList;
-        set { Model.TgList = Math.Clamp(value, 0, 76); Changed(); }
+        set { Model.TgList = Math.Clamp(value, 0, CodeplugData.MaxTgLists); Changed(); }
     }
 
     public int Contact
     {
         get => Model.Contact;
-        set { Model.Contact = Math.Clamp(value, 0, 1024); Changed(); Changed(nameof(Target)); }
+        set { Model.Contact = Math.Clamp(value, 0, CodeplugData.MaxContacts); Changed(); Changed(nameof(Target)); }
     }
 
     /// The options: the first is the general setting, the rest are the radio's power levels.
@@ -200,7 +200,7 @@ public sealed class ChannelRow : Row
                 nameof(Name) => NameProblem(Name),
                 nameof(RxMhz) when !InBand(Model.RxFreq) => "Рация принимает 127-178, 190-282 и 380-564 МГц",
                 nameof(TxMhz) when !InBand(Model.TxFreq) => "Рация настраивается на 127-178, 190-282 и 380-564 МГц",
-                nameof(OwnDmrId) when Model.OwnDmrId > 0xffffff => "ID от 1 до 16777215",
+                nameof(OwnDmrId) when Model.OwnDmrId > CodeplugData.MaxDmrId => "ID от 1 до 16777215",
                 _ => ""
             };
         }
@@ -293,7 +293,7 @@ public sealed class BookRow : Row
 
     public override string this[string column] => column switch
     {
-        nameof(Id) => Model.Id is > 0 and <= 0xffffff ? "" : "ID от 1 до 16777215",
+        nameof(Id) => Model.Id is > 0 and <= CodeplugData.MaxDmrId ? "" : "ID от 1 до 16777215",
         // Each field is checked on its own, by ContactBook's own rules.
         nameof(Callsign) => ContactBook.Problem(new BookEntry { Id = Model.Id is 0 ? 1 : Model.Id, Callsign = Model.Callsign }),
         nameof(Name) => ContactBook.Problem(new BookEntry { Id = Model.Id is 0 ? 1 : Model.Id, Name = Model.Name }),
@@ -358,7 +358,7 @@ public sealed class ContactRow : Row
     public override string this[string column] => column switch
     {
         nameof(Name) => NameProblem(Name),
-        nameof(Number) when Number is 0 or > 0xffffff => "ID от 1 до 16777215",
+        nameof(Number) when Number is 0 or > CodeplugData.MaxDmrId => "ID от 1 до 16777215",
         _ => ""
     };
 }

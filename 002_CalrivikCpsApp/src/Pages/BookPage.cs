@@ -11,7 +11,7 @@ namespace Calrivik.Cps.App.Pages;
 
 public partial class BookPage : UserControl, IPage
 {
-    private const int BookSize = 9557;
+    private const int BookSize = ContactBook.MaxEntries;
 
     private readonly MainWindow window;
 

@@ -23,7 +23,7 @@ public partial class ContactsPage : UserControl, IPage
         InitializeComponent();
         Grid.ItemsSource = rows;
         foreach (var format in Enum.GetValues<ContactFormat>().Where(ContactFormats.CanWrite))
-            FormatBox.Items.Add(new System.Windows.Controls.ComboBoxItem
+            FormatBox.Items.Add(new ComboBoxItem
             { Content = ContactFormats.Title(format), Tag = format });
         FormatBox.SelectedIndex = 0;
     }
@@ -32,7 +32,7 @@ public partial class ContactsPage : UserControl, IPage
     /// The cast assumes an item is selected. The constructor selects the first entry, and only
     /// formats that can be written are listed.
     /// </summary>
-    private ContactFormat Format => (ContactFormat)((System.Windows.Controls.ComboBoxItem)FormatBox.SelectedItem).Tag;
+    private ContactFormat Format => (ContactFormat)((ComboBoxItem)FormatBox.SelectedItem).Tag;
 
     public void Refresh()
     {
@@ -52,7 +52,7 @@ public partial class ContactsPage : UserControl, IPage
     }
 
     private void Counter() =>
-        Lead.Text = $"{rows.Count} из {1024}. Группы и абоненты, " +
+        Lead.Text = $"{rows.Count} из {CodeplugData.MaxContacts}. Группы и абоненты, " +
                     "которых видно по имени при вызове. В рации на имя 16 знаков.";
 
     /// <summary>Групповые разговоры России для BrandMeister; если сайт не ответил, берётся список,
@@ -74,7 +74,7 @@ public partial class ContactsPage : UserControl, IPage
         Refresh();
         var source = fresh ? "Список взят с сайта BrandMeister."
                            : "Сайт BrandMeister не ответил, взят список, который есть в программе.";
-        var overflow = skipped > 0 ? $" Не поместилось {skipped}: в рации до {1024} контактов." : "";
+        var overflow = skipped > 0 ? $" Не поместилось {skipped}: в рации до {CodeplugData.MaxContacts} контактов." : "";
         Message.Show(window, $"Добавлено групп: {added}",
             $"{source} Групп в нём {groups.Count}, остальные уже были в контактах.{overflow} " +
             "Чтобы группы оказались в рации, нажмите «Записать в рацию».", MessageKind.Info);
@@ -114,7 +114,7 @@ public partial class ContactsPage : UserControl, IPage
         // unchanged book is not flagged.
         if (peopleAdded > 0) Session.Current.BookEdited = true;
         Refresh();
-        var overflow = skipped > 0 ? $" Не поместилось {skipped}: в рации до {1024} контактов." : "";
+        var overflow = skipped > 0 ? $" Не поместилось {skipped}: в рации до {CodeplugData.MaxContacts} контактов." : "";
         Message.Show(window, $"Добавлено групп: {added}",
             $"У сервера {listing.Groups.Count} групп и {listing.People.Count} позывных. " +
             $"Новых групп в контактах {added}, новых позывных в справочнике {peopleAdded}, " +
@@ -123,7 +123,7 @@ public partial class ContactsPage : UserControl, IPage
     }
 
     /// <summary>Первый свободный индекс контакта; 0, если мест в рации нет.</summary>
-    private int FreeIndex() => Enumerable.Range(1, 1024)
+    private int FreeIndex() => Enumerable.Range(1, CodeplugData.MaxContacts)
                                          .FirstOrDefault(i => rows.All(r => r.Index != i));
 
     private void OnAdd(object sender, RoutedEventArgs e)
@@ -200,7 +200,7 @@ public partial class ContactsPage : UserControl, IPage
             // At most 12 notes are shown. The overflow line is added in front, so the message can
             // have 13 lines.
             var show = notes.Take(12).ToList();
-            if (overflow > 0) show.Insert(0, $"В рацию помещается {1024} контактов, {overflow} не вошли.");
+            if (overflow > 0) show.Insert(0, $"В рацию помещается {CodeplugData.MaxContacts} контактов, {overflow} не вошли.");
             Message.Show(window, "Прочиталось не всё", string.Join("\n", show), MessageKind.Warning);
         }
     }

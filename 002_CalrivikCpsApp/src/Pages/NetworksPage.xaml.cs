@@ -8,11 +8,11 @@ namespace Calrivik.Cps.App.Pages;
 /// channels carry it.</summary>
 public sealed class NetworkItem
 {
-    public NetworkItem(string name, Calrivik.Cps.Codeplug.Network? model, int count, System.Windows.Media.Geometry icon) =>
+    public NetworkItem(string name, Network? model, int count, System.Windows.Media.Geometry icon) =>
         (Name, Model, Count, Icon, Logo) = (name, model, count, icon, model?.Logo is not null ? LogoPicture.ToBitmap(model.Logo) : null);
 
     public string Name { get; }
-    public Calrivik.Cps.Codeplug.Network? Model { get; }
+    public Network? Model { get; }
     public int Count { get; }
 
     public System.Windows.Media.Geometry Icon { get; }
@@ -34,11 +34,11 @@ public sealed class NetworkItem
 /// </summary>
 public sealed class MembershipItem : System.ComponentModel.INotifyPropertyChanged
 {
-    private readonly Calrivik.Cps.Codeplug.Network network;
+    private readonly Network network;
     private readonly int channel;
     private readonly Action changed;
 
-    public MembershipItem(Calrivik.Cps.Codeplug.Network network, int channel, Action changed) =>
+    public MembershipItem(Network network, int channel, Action changed) =>
         (this.network, this.channel, this.changed) = (network, channel, changed);
 
     public string Name => network.Name;
@@ -48,7 +48,7 @@ public sealed class MembershipItem : System.ComponentModel.INotifyPropertyChange
         set
         {
             // The member list holds up to 80 lines.
-            if (value == IsMember || (value && network.Channels.Count >= 80))
+            if (value == IsMember || (value && network.Channels.Count >= CodeplugData.ChannelsPerNetwork))
             {
                 Changed(nameof(IsMember));
                 return;

@@ -2,6 +2,7 @@ using System;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
+using Calrivik.Cps.Codeplug;
 using Calrivik.Cps.Firmware;
 using Calrivik.Cps.Radio;
 
@@ -46,9 +47,9 @@ public partial class OverviewPage : UserControl, IPage
             DmrIdBox.Text = codeplug.General.DmrId.ToString();
             Summary.Text =
                 $"Откуда: {session.Source}\n" +
-                $"Каналы: {codeplug.Channels.Count} из 1024\n" +
-                $"Сети: {codeplug.Networks.Count} из 68\n" +
-                $"Контакты: {codeplug.ContactList.Count} из 1024\n" +
+                $"Каналы: {codeplug.Channels.Count} из {CodeplugData.MaxChannels}\n" +
+                $"Сети: {codeplug.Networks.Count} из {CodeplugData.MaxNetworks}\n" +
+                $"Контакты: {codeplug.ContactList.Count} из {CodeplugData.MaxContacts}\n" +
                 $"Клавиши: {(session.Keys.FromRadio ? "свои назначения" : "заводские")}\n" +
                 $"Настройки рации: {(session.Settings.Count > 0 ? session.Settings.Count.ToString() : "не прочитаны")}";
         }
