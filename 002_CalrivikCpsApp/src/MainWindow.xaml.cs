@@ -77,8 +77,7 @@ public partial class MainWindow : Window
     {
         try
         {
-            var session = Session.Current;
-            session.Feed = await FirmwareFeed.UpdateAsync();
+            Session.Current.Feed = await FirmwareFeed.UpdateAsync();
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException
                                        or IOException or InvalidDataException
@@ -107,13 +106,13 @@ public partial class MainWindow : Window
         // installer of 1.4.1 is offered.
         if (quiet || busy || offering || feed is null || FirmwareFeed.Installer(feed) is not (var file, var version) || running is null
             || version <= new Version(running.Major, running.Minor, Math.Max(running.Build, 0))) return;
-        var running2 = new Version(running.Major, running.Minor, Math.Max(running.Build, 0));
-        var changes = FirmwareFeed.Describe(FirmwareFeed.ChangesSince(feed, running2, true), "CPS");
+        var runningVersion = new Version(running.Major, running.Minor, Math.Max(running.Build, 0));
+        var changes = FirmwareFeed.Describe(FirmwareFeed.ChangesSince(feed, runningVersion, true), "CPS");
         // The offering flag makes WatchRadio and OfferNewerFirmware stand aside while this
         // question is open, so two dialogs never stack.
         offering = true;
         bool yes = Message.Ask(this, $"Вышла CPS {version}",
-            $"У вас CPS {running2}. Скачать новую с firmware-updates.example и поставить? " +
+            $"У вас CPS {runningVersion}. Скачать новую с firmware-updates.example и поставить? " +
             "Программа закроется, установщик заменит её, кодплаги и настройки останутся.",
             "Скачать и поставить", "Позже", changes.Length > 0 ? "Что нового" : null, changes);
         offering = false;
@@ -152,22 +151,22 @@ public partial class MainWindow : Window
         // Firmware is offered only when the radio runs a recognised Calrivik version, the feed has a
         // newer one for it, and an image for its variant is available.
         if (quiet || busy || offering || feed is null || radio?.Version is null
-            || FirmwareFeed.Number(radio.Version) is not { } riding
+            || FirmwareFeed.Number(radio.Version) is not { } installed
             || FirmwareFeed.NewerFor(feed, radio.Version) is not (var file, var version)
             || FirmwareFeed.ImageFor(feed, FirmwareVariant.Of(radio.Version)) is null) return;
 
         // The key pairs the radio's version with the offered one, so each pair is asked about once
-        // per connection. Line 260 clears it on disconnect.
+        // per connection. WatchRadio clears it on disconnect.
         var key = radio.Version + "/" + version;
         if (firmwareOffered == key) return;
         firmwareOffered = key;
 
-        var changes = FirmwareFeed.Describe(FirmwareFeed.ChangesSince(feed, riding,
+        var changes = FirmwareFeed.Describe(FirmwareFeed.ChangesSince(feed, installed,
             false, FirmwareVariant.Of(radio.Version), FirmwareVariant.IsShared(radio.Version)), "Волна");
         offering = true;
         bool yes = Message.Ask(this,
             $"Вышла Волна {version} для {FirmwareVariant.Model(radio.Version)}",
-            $"В рации стоит Волна {riding}. Новая прошивка уже скачана, поставить её можно на странице «Прошивка», " +
+            $"В рации стоит Волна {installed}. Новая прошивка уже скачана, поставить её можно на странице «Прошивка», " +
             "каналы, настройки и калибровка останутся.",
             "К прошивке", "Позже", changes.Length > 0 ? "Что нового" : null, changes);
         offering = false;
@@ -208,7 +207,7 @@ public partial class MainWindow : Window
                     return link.ReadInfo();
                 });
             }
-            catch (Exception ex) when (ex is System.IO.IOException or UnauthorizedAccessException
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException
                                            or TimeoutException or InvalidOperationException)
             {
                 // Another program has the port right now: try again next time.
@@ -216,7 +215,7 @@ public partial class MainWindow : Window
                 // Four in a row is eight seconds.
                 if (++silentTicks == 4)
                     OfferFirstInstall($"Рация на {port} не отвечает так, как отвечает Волна.",
-                                      port == PortFinder.FindDm32Cable() ? "DM32" : "");
+                                      port == PortFinder.FindDm32Cable() ? FirmwareVariant.Dm32 : "");
                 return;
             }
         }
@@ -226,7 +225,7 @@ public partial class MainWindow : Window
         // A null Version means the radio answered but runs other firmware.
         if (info is { Version: null })
             OfferFirstInstall($"В рации стоит не Волна (сборка {info.Commit}): OpenGD77 или другая прошивка.",
-                              info.RadioType == 5 ? "MD9600V5" : "");
+                              info.RadioType == 5 ? FirmwareVariant.Md9600V5 : "");
         if (info is null) Status("Рация отключена");
         foreach (var page in pages.Values.OfType<IPage>())
             page.Refresh();
@@ -443,7 +442,7 @@ public partial class MainWindow : Window
     {
         Calrivik.Cps.Radio.Dfu.DfuOpenException { Problem: Calrivik.Cps.Radio.Dfu.DfuOpenProblem.NotFound }
             => "Рация в режиме прошивки не найдена. " + FirmwarePage.BootloaderHow("") +
-               " У MD-9600 иначе: " + FirmwarePage.BootloaderHow("MD9600V5") +
+               " У MD-9600 иначе: " + FirmwarePage.BootloaderHow(FirmwareVariant.Md9600V5) +
                " Потом переподключите кабель.",
         Calrivik.Cps.Radio.Dfu.DfuOpenException { Problem: Calrivik.Cps.Radio.Dfu.DfuOpenProblem.WrongDriver }
             => "У рации в режиме прошивки драйвер от программ TYT, с ним Волна CPS не работает. " +
@@ -495,7 +494,7 @@ public partial class MainWindow : Window
                 List<Calrivik.Cps.Radio.RegistryEntry>? settings = null;
                 // Only IOException is taken as "no settings"; other failures still fail the whole
                 // read.
-                try { settings = link.ReadSettings(); } catch (System.IO.IOException) { }
+                try { settings = link.ReadSettings(); } catch (IOException) { }
                 // The CPS screen is closed only on success. An exception leaves it up and goes to
                 // Busy's error path.
                 link.CloseCpsScreen();
@@ -521,7 +520,7 @@ public partial class MainWindow : Window
             Message.Show(this, "Сначала исправьте", string.Join("\n", problems.Take(15)), MessageKind.Warning);
             return;
         }
-        var img = Session.Current.Image;
+        var edited = Session.Current.Image;
         // Changed settings are snapshotted on the UI thread before the background work starts.
         var changedSettings = Session.Current.Settings.Where(s => s.Changed).ToList();
         await Busy("Запись в рацию", async progress =>
@@ -539,19 +538,19 @@ public partial class MainWindow : Window
                     // with the edited image. ChangedSectors can then yield only the sectors that
                     // really differ.
                     image.Set(region, link.ReadFlash(region.Address, region.Length), true);
-                    image.Set(region, img[region], false);
+                    image.Set(region, edited[region], false);
                 }
                 // The book and the logos are written only when the codeplug holds them;
                 // otherwise the radio's stay.
-                if (img.GetArea(Codeplug.Image.BookArea) is not null)
+                if (edited.GetArea(Codeplug.Image.BookArea) is not null)
                 {
                     image.SetArea(Codeplug.Image.BookArea, link.ReadBook(), true);
-                    image.SetArea(Codeplug.Image.BookArea, img.GetArea(Codeplug.Image.BookArea), false);
+                    image.SetArea(Codeplug.Image.BookArea, edited.GetArea(Codeplug.Image.BookArea), false);
                 }
-                if (img.GetArea(Codeplug.Image.LogoArea) is not null)
+                if (edited.GetArea(Codeplug.Image.LogoArea) is not null)
                 {
                     image.SetArea(Codeplug.Image.LogoArea, link.ReadLogos(), true);
-                    image.SetArea(Codeplug.Image.LogoArea, img.GetArea(Codeplug.Image.LogoArea), false);
+                    image.SetArea(Codeplug.Image.LogoArea, edited.GetArea(Codeplug.Image.LogoArea), false);
                 }
                 var dirty = image.ChangedSectors().ToList();
                 link.BeginWriting();
@@ -563,11 +562,11 @@ public partial class MainWindow : Window
                     // 0.25, 0.5 and 0.75.
                     progress.Report((i + 1.0) / Math.Max(1, dirty.Count + 1));
                 }
-                var fell = false;
+                var adjusted = false;
                 foreach (var s in changedSettings)
-                    fell |= link.SetSetting(s.Info.Id, s.Value) == 2;
+                    adjusted |= link.SetSetting(s.Info.Id, s.Value) == 2;
                 // A value the radio adjusted is read back before the restart, so it is what gets kept.
-                if (fell)
+                if (adjusted)
                     foreach (var held in link.ReadSettings())
                         foreach (var s in changedSettings) if (s.Info.Id == held.Id) s.Value = held.Value;
                 link.ReloadAndRestart();
@@ -575,7 +574,7 @@ public partial class MainWindow : Window
             });
             // The image, book and settings are marked as written only after the whole background
             // write returned without an exception.
-            img.MarkWritten();
+            edited.MarkWritten();
             Session.Current.BookEdited = false;
             foreach (var s in changedSettings) s.Accept();
             Status(written == 0 && changedSettings.Count == 0

@@ -25,18 +25,18 @@ public static class Message
 
     /// <summary>
     /// Returns true only when the yes button was pressed; closing the window any other way leaves
-    /// yes_ false.
+    /// answeredYes false.
     /// </summary>
     static bool Run(Window? owner, string title, string text, MessageKind kind, string yes,
         string? no, string? listTitle = null, string? list = null)
     {
-        var yes_ = false;
-        // The callback runs before the window closes, so yes_ is already set when ShowDialog
+        var answeredYes = false;
+        // The callback runs before the window closes, so answeredYes is already set when ShowDialog
         // returns.
-        var w = Build(title, text, kind, yes, no, listTitle, list, () => yes_ = true);
+        var w = Build(title, text, kind, yes, no, listTitle, list, () => answeredYes = true);
         w.Owner = owner;
         w.ShowDialog();
-        return yes_;
+        return answeredYes;
     }
 
     /// A message box asking for a line of text; null when it is cancelled.
@@ -199,17 +199,17 @@ public static class Message
         // The no button comes first so that it sits left of yes in the right-aligned row.
         if (no is not null)
         {
-            var nay = new Button { Content = no, Margin = new Thickness(0, 0, 8, 0), IsCancel = true, MinWidth = 96 };
-            nay.Click += (_, _) => w.Close();
-            buttons.Children.Add(nay);
+            var noButton = new Button { Content = no, Margin = new Thickness(0, 0, 8, 0), IsCancel = true, MinWidth = 96 };
+            noButton.Click += (_, _) => w.Close();
+            buttons.Children.Add(noButton);
         }
-        var yup = new Button { Content = yes, IsDefault = true, MinWidth = 96,
+        var yesButton = new Button { Content = yes, IsDefault = true, MinWidth = 96,
             Style = (Style)Application.Current.FindResource("Primary") };
-        yup.Click += (_, _) => { chosen(); w.Close(); };
+        yesButton.Click += (_, _) => { chosen(); w.Close(); };
         // With a single button, Escape must still close the box; it counts as yes here because the
         // click handler calls chosen.
-        if (no is null) yup.IsCancel = true;
-        buttons.Children.Add(yup);
+        if (no is null) yesButton.IsCancel = true;
+        buttons.Children.Add(yesButton);
 
         var panel = new StackPanel();
         panel.Children.Add(row);

@@ -3,7 +3,6 @@ using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using Calrivik.Cps.App;
 using Calrivik.Cps.Firmware;
 using Calrivik.Cps.Radio;
 
@@ -42,8 +41,8 @@ public partial class CalibrationPage : UserControl, IPage
         Grid.CurrentCellChanged += (_, _) => OnCell();
 
         // After the edit so the table reads the new value.
-        Grid.CellEditEnding += (_, e) => Dispatcher.BeginInvoke(new Action(
-            () => OnEdited(e.Row.Item as CalRow)));
+        Grid.CellEditEnding += (_, e) => Dispatcher.BeginInvoke(
+            () => OnEdited(e.Row.Item as CalRow));
 
         // Each tick renews the button hold on the radio, so transmission continues only while
         // ticks keep arriving; KeepTransmitting also ends it after TxLimitSeconds.
@@ -134,8 +133,8 @@ public partial class CalibrationPage : UserControl, IPage
     {
         state = s;
 
-        for (var l = 0; l < 4; l++)
-            ((DataGridTextColumn)Grid.Columns[l + 1]).Header = s.LevelName(l);
+        for (var l = 0; l < CalibrationState.Levels; l++)
+            Grid.Columns[l + 1].Header = s.LevelName(l);
 
         rows.Clear();
         for (var f = 0; f < CalibrationState.Frequencies.Length; f++)
@@ -170,7 +169,7 @@ public partial class CalibrationPage : UserControl, IPage
     {
         // The selection on screen moves only when the radio confirmed it, so the Up/Down buttons
         // always act on the cell the radio has selected.
-        if (Link(k => k.SelectCalibration(f, l)) != true) return;
+        if (Link(link => link.SelectCalibration(f, l)) != true) return;
 
         // Choosing a table cell leaves the oscillator form, so the next step changes power and not
         // the offset.
@@ -203,7 +202,7 @@ public partial class CalibrationPage : UserControl, IPage
     private void OnOsc(object sender, RoutedEventArgs e)
     {
         var band = int.Parse((string)((Button)sender).Tag);
-        if (Link(k => k.SelectOscillator(band)) != true) return;
+        if (Link(link => link.SelectOscillator(band)) != true) return;
 
         oscBand = band;
         ShowSelected();
@@ -219,7 +218,7 @@ public partial class CalibrationPage : UserControl, IPage
             // Example: offset 120 plus +10 becomes 127, and -127 minus 10 stays -127; the value is
             // clamped before the cast so it always fits in sbyte.
             var v = (sbyte)Math.Clamp(state.Oscillator[oscBand] + step, -127, 127);
-            if (Link(k => k.SetOscillator(oscBand, v)) == true)
+            if (Link(link => link.SetOscillator(oscBand, v)) == true)
             {
                 // The local copy changes only after the radio accepted the value, so screen and
                 // radio agree after a failure.
@@ -236,7 +235,7 @@ public partial class CalibrationPage : UserControl, IPage
     {
         if (state is null) return;
         // The byte cast relies on callers passing 0..255; OnStep and CalRow.Set both clamp first.
-        if (Link(k => k.SetCalibrationPower(f, l, (byte)value)) != true) return;
+        if (Link(link => link.SetCalibrationPower(f, l, (byte)value)) != true) return;
 
         state.Power[f, l] = (byte)value;
         // Raises change notices for the row so the grid reads back the stored value, including a
@@ -270,7 +269,7 @@ public partial class CalibrationPage : UserControl, IPage
 
         // The state changes only after the radio accepted the hold; if the link failed, the button
         // and timer stay as they were.
-        if (Link(k => { k.HoldButtons(1); return true; }) != true) return;
+        if (Link(link => { link.HoldButtons(1); return true; }) != true) return;
 
         transmitting = true;
         txSince = DateTime.UtcNow;
@@ -302,7 +301,7 @@ public partial class CalibrationPage : UserControl, IPage
 
         // A failed refresh lands in Link's catch, which calls StopTx, so a lost cable ends
         // transmission instead of leaving it running.
-        Link(k => { k.HoldButtons(1); return true; });
+        Link(link => { link.HoldButtons(1); return true; });
     }
 
     /// <summary>Safe to call any time, also from Unloaded and Exit.</summary>
@@ -344,7 +343,7 @@ public partial class CalibrationPage : UserControl, IPage
                          "Записать", "Отмена"))
             return;
 
-        if (Link(k => k.SaveCalibration()) == true)
+        if (Link(link => link.SaveCalibration()) == true)
             window.Status("Калибровка записана в рацию");
     }
 
@@ -353,7 +352,7 @@ public partial class CalibrationPage : UserControl, IPage
         // Transmission is ended before leaving the menu; closing discards values that were not
         // saved.
         StopTx();
-        Link(k => { k.CloseCalibration(); return true; });
+        Link(link => { link.CloseCalibration(); return true; });
 
         state = null;
         rows.Clear();

@@ -25,15 +25,15 @@ public partial class FirmwarePage : UserControl, IPage
     /// <summary>Модели в списке: (название, вариант прошивки).</summary>
     private static readonly (string Name, string Variant)[] Models =
     [
-        ("MD-UV380, RT3S, MD-UV390 5 Вт", ""),
-        ("MD-UV390 Plus 10 Вт", "10W"),
-        ("Baofeng DM-1701, Retevis RT84", "DM1701"),
-        ("TYT MD-380, пока только FM", "MD380"),
-        ("TYT MD-9600, RT90: плата V4A или V5", "MD9600V5"),
-        ("TYT MD-9600: плата V4", "MD9600V4"),
-        ("TYT MD-9600: плата V2-V3", "MD9600V2"),
-        ("TYT MD-9600: плата V1", "MD9600V1"),
-        ("Baofeng DM-32UV", "DM32"),
+        ("MD-UV380, RT3S, MD-UV390 5 Вт", FirmwareVariant.Uv380),
+        ("MD-UV390 Plus 10 Вт", FirmwareVariant.Uv390Plus10W),
+        ("Baofeng DM-1701, Retevis RT84", FirmwareVariant.Dm1701),
+        ("TYT MD-380, пока только FM", FirmwareVariant.Md380),
+        ("TYT MD-9600, RT90: плата V4A или V5", FirmwareVariant.Md9600V5),
+        ("TYT MD-9600: плата V4", FirmwareVariant.Md9600V4),
+        ("TYT MD-9600: плата V2-V3", FirmwareVariant.Md9600V2),
+        ("TYT MD-9600: плата V1", FirmwareVariant.Md9600V1),
+        ("Baofeng DM-32UV", FirmwareVariant.Dm32),
     ];
 
     private const string Md9600Boards = "Плату по USB загрузчик не называет, её видно по версии заводской прошивки в меню рации: 0x.xx - плата V1-V3, 1x.xx - V4, 2x.xx - V4A или V5. Прошивка для чужой платы рацию не испортит, просто рация не будет принимать и передавать: тогда поставьте сборку для другой платы. На ранних платах с надписью V2 бывает нужна сборка V1.";
@@ -103,14 +103,14 @@ public partial class FirmwarePage : UserControl, IPage
         if (chosen is null && !takingBundled && BundledPath() is not null)
         { TakeBundled(); return; }
         // Образ другой модели не обновит эту рацию (и прежний выбор сбрасывается).
-        if (chosen is not null && chosenName == BundledName && Session.Current.Radio is { } gate
-            && FirmwareVariant.Of(chosen.Version) != FirmwareVariant.Of(gate.Version))
+        if (chosen is not null && chosenName == BundledName && Session.Current.Radio is { } connected
+            && FirmwareVariant.Of(chosen.Version) != FirmwareVariant.Of(connected.Version))
         {
             // Есть скачанный образ для этой модели: берём его.
             if (!takingBundled && BundledPath() is not null) { TakeBundled(); return; }
             chosen = null; chosenName = "";
             NewVersion.Text = "Не выбрана";
-            NewLine.Text = $"На сайте пока нет сборки для {FirmwareVariant.Name(gate.Version)}";
+            NewLine.Text = $"На сайте пока нет сборки для {FirmwareVariant.Name(connected.Version)}";
         }
         if (Session.Current.Radio is { } radioNow)
         {
@@ -130,8 +130,8 @@ public partial class FirmwarePage : UserControl, IPage
         Version? since = FirmwareFeed.Number(Session.Current.Radio?.Version);
         string model = Session.Current.Radio is not null
             ? FirmwareVariant.Of(Session.Current.Radio.Version) : SelectedModel();
-        bool offline = chosenName == BundledName;
-        var changes = Session.Current.Feed is { } feed && offline
+        bool bundled = chosenName == BundledName;
+        var changes = Session.Current.Feed is { } feed && bundled
             ? FirmwareFeed.ChangesSince(feed, since, false, model, false)
             : new List<(string Version, List<string> Lines)>();
         NewsCard.Visibility = changes.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
@@ -255,7 +255,7 @@ public partial class FirmwarePage : UserControl, IPage
                 {
                     before = link.ReadInfo().Title;
                     window.BusyStage("передача в рацию");
-                    byte[] image = fw.HasCodec || FirmwareVariant.Of(fw.Version) == "MD380"
+                    byte[] image = fw.HasCodec || FirmwareVariant.Of(fw.Version) == FirmwareVariant.Md380
                         ? fw.Padded() : fw.WithCodec(CodecDonor.Bundled());
                     link.UpdateFirmware(image, new Progress<double>(p => progress.Report(0.05 + p * 0.75)));
                 }
@@ -318,7 +318,7 @@ public partial class FirmwarePage : UserControl, IPage
                 MessageKind.Warning);
             return;
         }
-        string how = BootloaderHow("DM32");
+        string how = BootloaderHow(FirmwareVariant.Dm32);
         if (!Message.Ask(window, "Прошить DM-32?",
             $"В рацию будет записана {NewVersion.Text} ({chosenName}). После «Прошить» {how.ToLowerInvariant()[0]}{how[1..]} "
             + "Стирание занимает 15 секунд, запись около двух минут. Не отключайте кабель, пока не закончится.", "Прошить"))
@@ -404,12 +404,12 @@ public partial class FirmwarePage : UserControl, IPage
         string selected = SelectedModel();
         // Загрузчик не отличает 10 Вт от 5 Вт и не называет плату MD-9600: такой выбор в списке остаётся.
         bool matches = detected == selected
-            || (detected == "" && selected == "10W")
-            || (detected == "MD9600" && FirmwareVariant.IsMd9600(selected));
+            || (detected == FirmwareVariant.Uv380 && selected == FirmwareVariant.Uv390Plus10W)
+            || (detected == FirmwareVariant.Md9600 && FirmwareVariant.IsMd9600(selected));
         if (detected is not null && !matches)
         {
             // Загрузчик назвал другую модель: выбираем её в списке.
-            int index = Array.FindIndex(Models, m => m.Variant == (detected == "MD9600" ? "MD9600V5" : detected));
+            int index = Array.FindIndex(Models, m => m.Variant == (detected == FirmwareVariant.Md9600 ? FirmwareVariant.Md9600V5 : detected));
             ModelBox.SelectedIndex = index;
             if (chosenName == BundledName || chosen is null) OnBundled(this, new RoutedEventArgs());
         }
@@ -435,15 +435,15 @@ public partial class FirmwarePage : UserControl, IPage
                 + "Не та сборка путает кнопки, оставляет экран тёмным или неправильно управляет передатчиком. Ставить этот файл?",
                 "Ставить"))
             return;
-        string wrongBoot = model == "" && detected == ""
+        string modelHint = model == FirmwareVariant.Uv380 && detected == FirmwareVariant.Uv380
                 ? " Если на наклейке под аккумулятором написано Output 10W, выберите в списке MD-UV390 Plus 10 Вт: по USB загрузчик их не различает."
                 : FirmwareVariant.IsMd9600(model) ? " " + Md9600Boards : "";
         if (!Message.Ask(window, "Прошить из загрузчика?",
-            $"{radio}В рацию {modelName} будет записана {NewVersion.Text} ({chosenName}). Займёт меньше минуты, не отключайте кабель.{wrongBoot}",
+            $"{radio}В рацию {modelName} будет записана {NewVersion.Text} ({chosenName}). Займёт меньше минуты, не отключайте кабель.{modelHint}",
             "Прошить"))
             return;
-        bool withCodec = model != "MD380" && !fw.HasCodec;
-        bool ready = await window.Busy("Прошивка из загрузчика", async progress =>
+        bool withCodec = model != FirmwareVariant.Md380 && !fw.HasCodec;
+        bool flashed = await window.Busy("Прошивка из загрузчика", async progress =>
         {
             await Task.Run(() =>
             {
@@ -452,7 +452,7 @@ public partial class FirmwarePage : UserControl, IPage
                 new DfuFlasher(link).Flash(image, DfuFlasher.KeyFor(model), progress);
             });
         });
-        if (ready)
+        if (flashed)
         {
             window.Status($"Волна записана в {modelName}");
             Message.Show(window, "Готово", "Рация перезапустится с Волной сама. Если экран остался тёмным, выключите и включите её ручкой. После этого рацию можно читать и настраивать отсюда, а следующие обновления пойдут без режима прошивки.", MessageKind.Info);

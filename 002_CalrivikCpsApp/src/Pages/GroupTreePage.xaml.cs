@@ -56,7 +56,7 @@ public sealed class Grouping
                 + "Двойной щелчок добавляет, можно выбрать несколько.",
         NewName = "Новый список", Unit = "конт.",
         GroupIcon = "Icon.TgList", ItemIcon = "Icon.Contacts",
-        MaxGroups = 76, MaxMembers = 32,
+        MaxGroups = CodeplugData.MaxTgLists, MaxMembers = CodeplugData.ContactsPerTgList,
 
         Groups = cp => cp.TgListList,
         GetName = g => ((TgList)g).Name,
@@ -65,7 +65,7 @@ public sealed class Grouping
 
         Create = cp => new TgList
         {
-            Index = Enumerable.Range(1, 76).First(i => cp.TgListList.All(l => l.Index != i)),
+            Index = Enumerable.Range(1, CodeplugData.MaxTgLists).First(i => cp.TgListList.All(l => l.Index != i)),
             Name = "Новый список",
         },
         Removed = (cp, g) =>
@@ -116,24 +116,24 @@ public sealed class MemberItem : INotifyPropertyChanged
 
 public partial class GroupTreePage : UserControl, IPage
 {
-    readonly Grouping g;
+    readonly Grouping grouping;
     readonly ObservableCollection<GroupRow> rows = [];
     List<MemberItem> candidates = [];
     GroupRow? shown;
 
     public GroupTreePage(MainWindow window, Grouping grouping)
     {
-        g = grouping;
+        this.grouping = grouping;
         InitializeComponent();
-        Resources["GroupIcon"] = FindResource(g.GroupIcon);
-        Resources["ItemIcon"] = FindResource(g.ItemIcon);
-        TitleText.Text = g.Title;
-        LeadText.Text = g.Lead;
-        NewText.Text = g.NewLabel;
-        DeleteText.Text = g.DeleteLabel;
-        NameLabel.Text = g.NameLabel;
-        AddTitle.Text = g.AddTitle;
-        AddHint.Text = g.AddHint;
+        Resources["GroupIcon"] = FindResource(grouping.GroupIcon);
+        Resources["ItemIcon"] = FindResource(grouping.ItemIcon);
+        TitleText.Text = grouping.Title;
+        LeadText.Text = grouping.Lead;
+        NewText.Text = grouping.NewLabel;
+        DeleteText.Text = grouping.DeleteLabel;
+        NameLabel.Text = grouping.NameLabel;
+        AddTitle.Text = grouping.AddTitle;
+        AddHint.Text = grouping.AddHint;
         Tree.ItemsSource = rows;
     }
 
@@ -143,7 +143,7 @@ public partial class GroupTreePage : UserControl, IPage
 
         // NumberStyles.None rejects signs, spaces and separators. 16777215 is the largest 24-bit
         // value, so for example "2501" passes and "-5" or "16777216" do not.
-        if (!uint.TryParse(NewNumber.Text.Trim(), NumberStyles.None, CultureInfo.InvariantCulture, out var number) || number == 0 || number > 16_777_215)
+        if (!uint.TryParse(NewNumber.Text.Trim(), NumberStyles.None, CultureInfo.InvariantCulture, out var number) || number == 0 || number > CodeplugData.MaxDmrId)
         {
             Message.Show(Window.GetWindow(this), "Номер группы", "Число от 1 до 16777215, например 2501.", MessageKind.Warning);
             NewNumber.Focus();
@@ -156,7 +156,7 @@ public partial class GroupTreePage : UserControl, IPage
         if (contact is null)
         {
             // Reference is still 1..1024
-            var slot = Enumerable.Range(1, 1024).FirstOrDefault(i => cp.ContactList.All(c => c.Index != i));
+            var slot = Enumerable.Range(1, CodeplugData.MaxContacts).FirstOrDefault(i => cp.ContactList.All(c => c.Index != i));
             // FirstOrDefault gives 0 only when every slot from 1 to 1024 is taken, because 0 is
             // never in the range.
             if (slot == 0)
@@ -197,10 +197,10 @@ public partial class GroupTreePage : UserControl, IPage
         rows.Clear();
         if (cp is null) { Side.DataContext = null; return; }
 
-        foreach (var model in g.Groups(cp))
+        foreach (var model in grouping.Groups(cp))
         {
             // When nothing was selected before, as on first load, every row starts expanded.
-            var row = new GroupRow(g, model) { IsExpanded = expanded.Contains(model) || keep is null };
+            var row = new GroupRow(grouping, model) { IsExpanded = expanded.Contains(model) || keep is null };
             Fill(row);
             rows.Add(row);
         }
@@ -213,7 +213,7 @@ public partial class GroupTreePage : UserControl, IPage
 
     MemberItem Item(int number, GroupRow group)
     {
-        var found = Session.Current.Codeplug is { } cp ? g.Describe(cp, number) : null;
+        var found = Session.Current.Codeplug is { } cp ? grouping.Describe(cp, number) : null;
         // A member whose number matches no contact stays visible as a placeholder rather than
         // being dropped.
         if (found is not { } value)
@@ -237,11 +237,11 @@ public partial class GroupTreePage : UserControl, IPage
         Side.DataContext = current;
         Side.IsEnabled = current is not null;
         var cp = Session.Current.Codeplug;
-        Count.Text = current is null ? "Создайте кнопкой «" + g.NewLabel + "»" : $"{current.Members.Count} из {g.MaxMembers}";
+        Count.Text = current is null ? "Создайте кнопкой «" + grouping.NewLabel + "»" : $"{current.Members.Count} из {grouping.MaxMembers}";
 
         // Candidates carry no group. They live only in AllList and are used by their Number.
         candidates = cp is not null && current is not null
-            ? g.Candidates(cp).Where(c => !current.Members.Contains(c)).Select(c => Item(c, null!)).ToList()
+            ? grouping.Candidates(cp).Where(c => !current.Members.Contains(c)).Select(c => Item(c, null!)).ToList()
             : [];
         ApplyFilter();
     }
@@ -270,11 +270,11 @@ public partial class GroupTreePage : UserControl, IPage
         // The count check keeps Create below the limit. With distinct indices in 1..76, a free
         // index then always exists for its First call.
         if (Session.Current.Codeplug is not { } cp
-            || g.Groups(cp).Count >= g.MaxGroups) return;
+            || grouping.Groups(cp).Count >= grouping.MaxGroups) return;
 
-        var model = g.Create(cp);
-        g.Groups(cp).Add(model);
-        var row = new GroupRow(g, model) { IsExpanded = true };
+        var model = grouping.Create(cp);
+        grouping.Groups(cp).Add(model);
+        var row = new GroupRow(grouping, model) { IsExpanded = true };
         rows.Add(row);
         row.IsSelected = true;
         NameBox.Focus();
@@ -286,15 +286,15 @@ public partial class GroupTreePage : UserControl, IPage
         if (Current is not { } current) return;
         // Confirmation is asked only for a non-empty group. An empty one is deleted at once.
         if (current.Members.Count > 0 && !Message.Ask(Window.GetWindow(this),
-            g.DeleteLabel + " «" + current.Name + "»?", "То, что в нём было, останется в кодплаге, пропадёт только эта группировка.", "Удалить", "Отмена"))
+            grouping.DeleteLabel + " «" + current.Name + "»?", "То, что в нём было, останется в кодплаге, пропадёт только эта группировка.", "Удалить", "Отмена"))
             return;
 
         // The position is taken before removal, so the neighbour can be selected afterwards.
         var was = rows.IndexOf(current);
         if (Session.Current.Codeplug is { } cp)
         {
-            g.Groups(cp).Remove(current.Model);
-            g.Removed(cp, current.Model);
+            grouping.Groups(cp).Remove(current.Model);
+            grouping.Removed(cp, current.Model);
         }
         rows.Remove(current);
         // Math.Min selects the next row, or the new last row when the last one was removed.
@@ -308,7 +308,7 @@ public partial class GroupTreePage : UserControl, IPage
         // The items are copied first. Numbers already present, and any beyond MaxMembers, are
         // skipped without notice. For example, with 30 of 32 members, adding 5 adds only 2.
         foreach (var item in items.ToList())
-            if (current.Members.Count < g.MaxMembers && !current.Members.Contains(item.Number))
+            if (current.Members.Count < grouping.MaxMembers && !current.Members.Contains(item.Number))
                 current.Members.Add(item.Number);
         Fill(current);
         current.IsExpanded = true;

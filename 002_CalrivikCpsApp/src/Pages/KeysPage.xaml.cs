@@ -37,7 +37,7 @@ public partial class KeysPage : UserControl, IPage
         // Contact calls are coded as 16384 plus the contact index, so contact 5 becomes 16389;
         // with no codeplug the list gets no contact entries.
         foreach (var contact in session.Codeplug?.ContactList.OrderBy(contact => contact.Index) ?? Enumerable.Empty<Contact>())
-            items.Add(new Keys.KeyFunctions.Entry((ushort)(16384 + contact.Index), $"Говорить с: {contact.Name}"));
+            items.Add(new Keys.KeyFunctions.Entry((ushort)(Keys.KeyFunctions.ContactBase + contact.Index), $"Говорить с: {contact.Name}"));
 
         // Назначения, которые были в файле и выбрать их иначе нельзя.
         foreach (var code in session.Keys.Functions.Where(f => items.All(i => i.Code != f)).Distinct())
@@ -47,29 +47,29 @@ public partial class KeysPage : UserControl, IPage
 
         // With a radio connected, the firmware variant decides; from a file alone, any non-zero
         // function in slots 16 to 21 means the extra keys exist.
-        bool mix = session.Radio != null
-            ? FirmwareVariant.Of(session.Radio.Version) == "DM1701"
+        bool mixedLayout = session.Radio != null
+            ? FirmwareVariant.Of(session.Radio.Version) == FirmwareVariant.Dm1701
             : session.Keys.Functions.Take(22).Skip(16)
-                .Any(function => function != 0);
+                .Any(function => function != Keys.KeyFunctions.None);
         // Only a connected radio can be recognised as the front-panel model; from a file this is
         // always false.
-        bool jack = session.Radio != null && FirmwareVariant.IsMd9600(FirmwareVariant.Of(session.Radio.Version));
+        bool frontPanel = session.Radio != null && FirmwareVariant.IsMd9600(FirmwareVariant.Of(session.Radio.Version));
 
-        Lead.Text = jack
+        Lead.Text = frontPanel
             ? "Клавиши P1 и P2 на передней панели, коротко и долго, долгое нажатие цифр, звёздочки и решётки на тангенте с клавиатурой и её клавиши A, B и C. Пока у A, B и C стоит «Нет», они работают как обычно: A назад, B и C двигают курсор. Долгое нажатие P1 или P2 - самое длинное удержание. Если P1 или P2 зажата вместе с другой клавишей, это сдвиг, и своё назначение она не запускает."
-            : $"{(mix ? "Боковые SK1, SK2 и SK3 и клавиши P1 и P2 под экраном, коротко и долго, и долгое нажатие цифр, звёздочки и решётки. " : "Боковые SK1 и SK2, коротко и долго, и долгое нажатие цифр, звёздочки и решётки. ")}Долгое нажатие боковой клавиши - самое длинное удержание. Если боковая зажата вместе с другой клавишей, это сдвиг, и своё назначение она не запускает.";
+            : $"{(mixedLayout ? "Боковые SK1, SK2 и SK3 и клавиши P1 и P2 под экраном, коротко и долго, и долгое нажатие цифр, звёздочки и решётки. " : "Боковые SK1 и SK2, коротко и долго, и долгое нажатие цифр, звёздочки и решётки. ")}Долгое нажатие боковой клавиши - самое длинное удержание. Если боковая зажата вместе с другой клавишей, это сдвиг, и своё назначение она не запускает.";
 
         Hints.Text =
-            $"«Монитор (пока зажата)» ставится на долгое нажатие {(jack ? "P1 или P2" : "SK1 или SK2")}: шумодав открыт, пока клавиша зажата. «Монитор (до следующего нажатия)» ставится на короткое: первое нажатие открывает шумодав, второе закрывает, вверху экрана горит МОН.\n\n«PTT второго канала» превращает {(jack ? "P1 или P2" : "боковую клавишу")} во вторую PTT, когда включён двойной приём: она передаёт на канале B.\n\n«Говорить с: …» сразу выбирает контакт для передачи.";
+            $"«Монитор (пока зажата)» ставится на долгое нажатие {(frontPanel ? "P1 или P2" : "SK1 или SK2")}: шумодав открыт, пока клавиша зажата. «Монитор (до следующего нажатия)» ставится на короткое: первое нажатие открывает шумодав, второе закрывает, вверху экрана горит МОН.\n\n«PTT второго канала» превращает {(frontPanel ? "P1 или P2" : "боковую клавишу")} во вторую PTT, когда включён двойной приём: она передаёт на канале B.\n\n«Говорить с: …» сразу выбирает контакт для передачи.";
 
         rows.Clear();
         // From a file, the keypad microphone rows appear only if some microphone slot already
         // holds a non-zero function.
-        bool micTangent = jack || session.Radio == null && session.Keys.Functions
-            .Where((function, i) => KeyMap.IsMicSlot(i)).Any(function => function != 0);
+        bool micTangent = frontPanel || session.Radio == null && session.Keys.Functions
+            .Where((function, i) => KeyMap.IsMicSlot(i)).Any(function => function != Keys.KeyFunctions.None);
         // The front-panel layout replaces the side-key one, so the mixed layout is not used
         // together with it.
-        foreach (int slot in KeyMap.Slots(mix && !jack, micTangent))
+        foreach (int slot in KeyMap.Slots(mixedLayout && !frontPanel, micTangent))
             rows.Add(new KeyRow(session.Keys, slot));
         Check();
     }
@@ -78,10 +78,9 @@ public partial class KeysPage : UserControl, IPage
 
     private void OnDefaults(object sender, RoutedEventArgs e)
     {
-        var keys = Session.Current.Keys;
         // Overwrites every slot from index 0 with the defaults, discarding all current
         // assignments.
-        KeyMap.Defaults.CopyTo(keys.Functions, 0);
+        KeyMap.Defaults.CopyTo(Session.Current.Keys.Functions, 0);
 
         // Marked as edited so the defaults are treated as a change to be written.
         Session.Current.KeysEdited = true;

@@ -45,8 +45,8 @@ public partial class SettingsPage : UserControl, IPage
         {
             // Groups come in catalog order; a group with no settings read from the radio gets no
             // card.
-            List<SettingValue> of = items.Where(s => s.Info.Group == group).ToList();
-            if (of.Count == 0) continue;
+            List<SettingValue> inGroup = items.Where(s => s.Info.Group == group).ToList();
+            if (inGroup.Count == 0) continue;
             Border card = new()
             {
                 Style = (Style)FindResource("Card"),
@@ -56,7 +56,7 @@ public partial class SettingsPage : UserControl, IPage
             StackPanel content = new();
             content.Children.Add(new TextBlock { Text = group, Style = (Style)FindResource("SectionTitle") });
             // Every row but the last gets a bottom divider, so a card never ends with a line.
-            for (int i = 0; i < of.Count; i++) content.Children.Add(Row(of[i], i < of.Count - 1));
+            for (int i = 0; i < inGroup.Count; i++) content.Children.Add(Row(inGroup[i], i < inGroup.Count - 1));
             card.Child = content;
             Groups.Children.Add(card);
         }
@@ -117,12 +117,9 @@ public partial class SettingsPage : UserControl, IPage
         {
             // Switching setting 83 on asks for consent first; turning it off, or a value already
             // on, needs none. On refusal the box is unchecked again and the value stays unchanged.
-            if (s.Info.Id == 83 && box.IsChecked == true && s.Value == 0 && !Message.Ask(window,
+            if (s.Info.Id == SettingsCatalog.FactoryTxId && box.IsChecked == true && s.Value == 0 && !Message.Ask(window,
                     "Передача на всех частотах",
-                    "Рация будет передавать на всех заводских частотах: 136-174 и 400-480 МГц. Вне радиолюбительских участков 144-146 и 430-440 МГц " +
-                    "выходить в эфир можно только с правом на эти частоты: служебные частоты вашей организации, разрешение или регистрация в Роскомнадзоре. " +
-                    "Слушать можно везде, передача без разрешения нарушает закон. За неё отвечает владелец рации, а не авторы прошивки и CPS. " +
-                    "Включаете под свою ответственность?",
+                    SettingsCatalog.FactoryTxDisclaimer,
                     "Принимаю, включить", "Отмена"))
             {
                 box.IsChecked = false;
@@ -240,21 +237,21 @@ public partial class SettingsPage : UserControl, IPage
             List<string> clamped = await Task.Run(() =>
             {
                 using Radio.RadioLink link = Radio.RadioLink.Open();
-                List<string> fell = [];
+                List<string> adjusted = [];
                 for (int i = 0; i < changed.Count; i++)
                 {
                     // A result of 2 is counted as the radio having adjusted the value, and the
                     // label is reported to the user.
-                    if (link.SetSetting(changed[i].Info.Id, changed[i].Value) == 2) fell.Add(changed[i].Info.Label);
+                    if (link.SetSetting(changed[i].Info.Id, changed[i].Value) == 2) adjusted.Add(changed[i].Info.Label);
                     // Progress runs from 1/n up to 1 after each setting, e.g. 3 settings give
                     // 0.33, 0.67, 1.0.
                     progress.Report((i + 1.0) / changed.Count);
                 }
                 // An adjusted value is read back, so the page shows and keeps what the radio holds.
-                if (fell.Count > 0)
+                if (adjusted.Count > 0)
                     foreach (Radio.RegistryEntry held in link.ReadSettings())
                         foreach (SettingValue s in changed) if (s.Info.Id == held.Id) s.Value = held.Value;
-                return fell;
+                return adjusted;
             });
             // Accepted only after every write returned, so a failure part way through leaves all
             // of them marked changed.
