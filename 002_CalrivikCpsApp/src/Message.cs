@@ -236,3 +236,11 @@ public static class Message
         return w;
     }
 }
+
+public enum MessageKind
+{
+    Info = 0,
+    Warning = 1,
+    Error = 2,
+    Question = 3
+}

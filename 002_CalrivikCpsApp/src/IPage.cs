@@ -7,11 +7,3 @@ public interface IPage
 {
     void Refresh();
 }
-
-public enum MessageKind
-{
-    Info = 0,
-    Warning = 1,
-    Error = 2,
-    Question = 3
-}
