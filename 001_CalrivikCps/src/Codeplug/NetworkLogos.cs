@@ -95,7 +95,7 @@ public static class NetworkLogos
     public static ushort[] FromRgba(ReadOnlySpan<byte> rgba)
     {
         // 1024 bytes is a 16x16 RGBA image. Any other input must be 32x32, which is 4096 bytes.
-        var n = rgba.Length == Pixels ? SmallSize : Size;     // 16x16 или 32x32 — без третьего вида
+        var n = rgba.Length == SmallSize * SmallSize * 4 ? SmallSize : Size;     // 16x16 или 32x32 — без третьего вида
         if (rgba.Length != n * n * 4) throw new ArgumentException($"Картинка логотипа должна быть {Size} на {Size} точки");
         var a = new ushort[n * n];
         for (int i = 0; i < a.Length; i++)
