@@ -85,11 +85,11 @@ public partial class ChannelsPage : UserControl, IPage
         foreach (var c in channels) rows.Add(new ChannelRow(c));
         Grid.SelectedItem = rows.FirstOrDefault(r => r.Model == select);
         if (Grid.SelectedItem is not null) Grid.ScrollIntoView(Grid.SelectedItem);
-        Pick();
+        FillPicker();
     }
 
     /// <summary>The channels that the selected network does not list yet.</summary>
-    private void Pick()
+    private void FillPicker()
     {
         var cp = Session.Current.Codeplug!;
         Picker.IsEnabled = Net is not null;
@@ -219,7 +219,7 @@ public partial class ChannelsPage : UserControl, IPage
         foreach (var row in rows) row.NumberChanged();
         // The ticks hold the channel's number, which has just changed.
         ShowMemberships(Grid.SelectedItem as ChannelRow);
-        Pick();
+        FillPicker();
         window.Status("Каналы перенумерованы по порядку сетей");
     }
 
